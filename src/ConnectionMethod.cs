@@ -10,5 +10,6 @@ namespace com.calranix.api
         SERIAL,
         HTTPS,
         SIMULATOR,
+        Unknown
     }
 }

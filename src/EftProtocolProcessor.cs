@@ -256,7 +256,7 @@ namespace com.calranix.api
             Array.Copy(buffer, size - 2 - 2, endBytes, 0, endBytes.Length);
             Array.Copy(buffer, size - 2, checkSumBytes, 0, endBytes.Length);
 
-            FrameTypeEnding frameTypeEnding = (endBytes[1] == 0x17 ? FrameTypeEnding.MultiFrame : FrameTypeEnding.SingleFrame);
+            FrameTypeEnding frameTypeEnding = (endBytes[1] == 0x17 ? FrameTypeEnding.MultipartBody : FrameTypeEnding.SingleFrame);
 
             frame = new Frame(Codes.GetCode(codeBytes), content, EftStatuses.GetStatus(statusBytes), frameTypeEnding, Util.AsciiBytesToInt(lengthBytes));
             return frame;

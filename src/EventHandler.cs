@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using StatusInfo = com.calranix.api.shared.StatusInfo;
-using TransactionResult = com.calranix.api.shared.TransactionResult;
+using StatusInfo = com.calranix.api.StatusInfo;
+using TransactionResult = com.calranix.api.TransactionResult;
 
 namespace com.calranix.api
 {

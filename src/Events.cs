@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using StatusInfo = com.calranix.api.shared.StatusInfo;
-using TransactionResult = com.calranix.api.shared.TransactionResult;
+using StatusInfo = com.calranix.api.StatusInfo;
+using TransactionResult = com.calranix.api.TransactionResult;
 
 namespace com.calranix.api
 {

@@ -135,6 +135,14 @@ namespace com.calranix.api
         }
 
 
+        /// <summary>
+        /// A response code (fourth byte '1') carries a status, as both readers expect.
+        /// </summary>
+        private bool HasStatus()
+        {
+            return FrameCode.GetCode().EndsWith("1");
+        }
+
         public bool IsMultipart()
         {
             return FrameType == FrameTypeEnding.MultipartHead || FrameType == FrameTypeEnding.MultipartBody;
@@ -188,9 +196,8 @@ namespace com.calranix.api
         /// </summary>
         private int CalculateChunkSize(int chunkSize, bool isFirst)
         {
-            // The status field is counted only when Status is not the default, matching
-            // Encapsulate.
-            int statusSize = Status != default(EftStatus) ? STATUS_LENGTH : 0;
+            // The status field is counted only for a response code, matching Encapsulate.
+            int statusSize = HasStatus() ? STATUS_LENGTH : 0;
             int lengthOfFirstChunk = chunkSize - FRAME_START_LENGTH - CODE_LENGTH - statusSize - LENGTH_LENGTH -
                                      CHECKSUM_LENGTH - FRAME_END_LENGTH;
             int lengthOfOtherChunks = chunkSize - FRAME_START_LENGTH - CHECKSUM_LENGTH - FRAME_END_LENGTH;
@@ -236,7 +243,7 @@ namespace com.calranix.api
                 if (FrameType == FrameTypeEnding.SingleFrame || FrameType == FrameTypeEnding.MultipartHead)
                 {
                     byte[] encapsulatedCode = commandToEscapedByteArray(FrameCode);
-                    byte[] encapsulatedStatus = Status != default(EftStatus)
+                    byte[] encapsulatedStatus = HasStatus()
                         ? StatusToEscapedByteArray(Status)
                         : empty;
                     // On a head frame, Prepare sets this to the unescaped length of the whole

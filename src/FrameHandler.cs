@@ -194,7 +194,7 @@ namespace com.calranix.api
                     // The POS challenges the terminal: answer with Mx and Zx built from the
                     // device's shared secret and the POS's number.
                     byte[] randomNumber = EftCommandParser.ParseSharedSecretChallengeRequest(frame);
-                    response.Add(new Frame(Code.SharedSecretChallengeResponse, BuildPosSecretChallengeResponse(this.connection.Device.SharedSecret, randomNumber), EftStatus.EFT_STATUS_SUCCESS, FrameTypeEnding.SingleFrame));
+                    response.Add(new Frame(Code.SharedSecretChallengeResponse, BuildPosSecretChallengeResponse(this.connection.Device.SharedSecret, randomNumber), EftStatus.EFT_SUCCESS, FrameTypeEnding.SingleFrame));
                     break;
                 case Code.SharedSecretChallengeResponse:
                     object d1, d2;
@@ -205,7 +205,7 @@ namespace com.calranix.api
                     byte[] terminalHmac = (byte[]) d2;
                     // On a failed check only the invalid-secret frame is sent and the transaction
                     // goes no further.
-                    if(!Crypto.VerifyHmac(posHmac, ourRandomNumber, terminalHmac, Util.HexToBytes("0102030405060708091011121314151617181920212223242526272829303132"))){
+                    if(!Crypto.VerifyHmac(ourRandomNumber, posHmac, terminalHmac, Util.HexToBytes("0102030405060708091011121314151617181920212223242526272829303132"))){
                         response.Add(FrameHolder.InvalidSharedSecretResponse);
                         break;
                     }

@@ -284,12 +284,12 @@ namespace com.calranix.api {
                 {DeviceParameters.Tag(param), value}
             };
             // The command element is "set" plus the enum member name, not the tag. For example,
-            // MERCHANT_NAME produces an element named setMERCHANT_NAME that wraps the tagged
+            // BluetoothName produces an element named setBluetoothName that wraps the tagged
             // value.
             bool ret = connectionManager.SendToDevice(device, Code.CommandRequest, Util.SimpleDataMap(Parser.MapToXml("set" + param, map)));
             // The local device name is changed only when the send succeeded, and only for
-            // MERCHANT_NAME. It reflects what was sent, not anything the device confirmed.
-            if (ret == true && param == DeviceParameter.MERCHANT_NAME) {
+            // BluetoothName. It reflects what was sent, not anything the device confirmed.
+            if (ret == true && param == DeviceParameter.BluetoothName) {
                 device.Name = value;
             }
             return ret;
@@ -579,7 +579,7 @@ namespace com.calranix.api {
             }
             // Only the currency is checked here. The amount is sent as given, including zero or
             // negative values.
-            if (currency == Currency.NOT_SET) {
+            if (currency == Currency.Unknown) {
                 Logger.Log(LogLevel.Debug, "Unable to start transaction. Please set a valid currency or amount.");
                 return false;
             }
@@ -721,7 +721,7 @@ namespace com.calranix.api {
                 return false;
             }
             // As in Sale, only the currency is validated; the amount is sent unchanged.
-            if (currency == Currency.NOT_SET) {
+            if (currency == Currency.Unknown) {
                 Logger.Log(LogLevel.Debug, "Unable to start transaction. Please set a valid currency or amount.");
                 return false;
             }
@@ -783,7 +783,7 @@ namespace com.calranix.api {
             }
             // Only a null transaction id is rejected; an empty string is sent. TipAdjustment, by
             // contrast, rejects empty ids.
-            if (currency == Currency.NOT_SET || originalTransactionId == null) {
+            if (currency == Currency.Unknown || originalTransactionId == null) {
                 Logger.Log(LogLevel.Debug, "Unable to start transaction. Please set a valid currency, amount or transactionId.");
                 return false;
             }
@@ -845,7 +845,7 @@ namespace com.calranix.api {
                 return false;
             }
             // Same rule as RefundReversal: a null id is rejected, an empty id is allowed.
-            if (currency == Currency.NOT_SET || originalTransactionId == null) {
+            if (currency == Currency.Unknown || originalTransactionId == null) {
                 Logger.Log(LogLevel.Debug, "Unable to start transaction. Please set a valid currency, amount or transactionId.");
                 return false;
             }

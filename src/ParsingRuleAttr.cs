@@ -4,7 +4,7 @@ namespace com.calranix.api {
     internal class ParsingRuleAttr : Attribute {
 
         /// <summary>
-        /// Length is read through ParsingRules.Length, which halves it for BYTES.
+        /// Length is read through ParsingRules.Length, which halves it for BCD.
         /// </summary>
         internal ParsingRuleAttr(string name, int length, ParsingFormat format, bool index) {
             this.Name = name;

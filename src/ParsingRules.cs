@@ -17,9 +17,9 @@ namespace com.calranix.api {
 
         public static int Length(this ParsingRule parsingRule) {
             int length = GetAttr(parsingRule).Length;
-            // For BYTES the stored length is halved by integer division, so 16 gives 8 and 17 also
+            // For BCD the stored digit count is halved by integer division, so 16 gives 8 and 17 also
             // gives 8.
-            return Format(parsingRule) == ParsingFormat.BYTES ? length / 2 : length;
+            return Format(parsingRule) == ParsingFormat.BCD ? length / 2 : length;
         }
 
         public static Boolean IsIndex(this ParsingRule parsingRule) {
