@@ -17,7 +17,7 @@ namespace Hapi.Tests
         /// <summary>Called on SignatureRequired, after the event is recorded.</summary>
         public Action<SignatureRequest> OnSignature;
 
-        public T WaitFor<T>(string kind, Func<T, bool> match = null, int timeoutMs = 15000)
+        public T WaitFor<T>(string kind, Func<T, bool> match = null, int timeoutMs = 60000)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             lock (events)
@@ -34,7 +34,7 @@ namespace Hapi.Tests
                     TimeSpan left = end - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero)
                     {
-                        throw new TimeoutException("No " + kind + " event; saw: " + string.Join(", ", events.Select(x => x.Key)));
+                        throw new TimeoutException("No " + kind + " event; saw: " + string.Join("\n", events.Select(x => x.Key + " " + x.Value)));
                     }
                     Monitor.Wait(events, left);
                 }

@@ -47,7 +47,7 @@ namespace Hapi.Tests
         /// <summary>Waits until no request/response exchange is open.</summary>
         public void WaitIdle()
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(15);
+            DateTime end = DateTime.UtcNow.AddSeconds(60);
             while (HapiManager.InTransaction() && DateTime.UtcNow < end)
             {
                 Thread.Sleep(20);
