@@ -191,6 +191,8 @@ namespace com.calranix.api
         /// </summary>
         public EftPostman(EftConnection eftConnection)
         {
+            // The earlier instance's timers would otherwise reset this one's exchanges.
+            timeoutHandler?.CancelAllTimers();
             timeoutHandler = new TimeoutHandler(eftConnection);
             this.eftConnection = eftConnection;
             waitingForAckNack = false;
