@@ -19,7 +19,7 @@ namespace Gateway
             Status = status;
         }
 
-        /// <summary>The proxy CONNECT target the request came through ("host:443"), or null when it came straight.</summary>
+        /// <summary>The proxy CONNECT target the request came through ("host:443").</summary>
         public string Tunnel { get; private set; }
         public string Method { get; private set; }
         public string Target { get; private set; }
@@ -33,7 +33,12 @@ namespace Gateway
         /// <summary>The first value of the named header (case-insensitive), or null.</summary>
         public string Header(string name)
         {
-            foreach (KeyValuePair<string, string> header in Headers)
+            return Find(Headers, name);
+        }
+
+        internal static string Find(IEnumerable<KeyValuePair<string, string>> headers, string name)
+        {
+            foreach (KeyValuePair<string, string> header in headers)
             {
                 if (string.Equals(header.Key, name, StringComparison.OrdinalIgnoreCase))
                 {
@@ -46,10 +51,7 @@ namespace Gateway
         public override string ToString()
         {
             StringBuilder text = new StringBuilder();
-            if (Tunnel != null)
-            {
-                text.Append("(through CONNECT ").Append(Tunnel).Append(")\n");
-            }
+            text.Append("(through CONNECT ").Append(Tunnel).Append(")\n");
             text.Append(Method).Append(' ').Append(Target).Append('\n');
             foreach (KeyValuePair<string, string> header in Headers)
             {

@@ -129,33 +129,23 @@ namespace Gateway
             try
             {
                 NetworkStream net = client.GetStream();
-                byte[] first = new byte[1];
-                if (await client.Client.ReceiveAsync(first, SocketFlags.Peek).ConfigureAwait(false) == 0)
+                Head connect = await ReadHead(net).ConfigureAwait(false);
+                if (connect == null)
                 {
                     return;
                 }
-                string tunnel = null;
-                if (first[0] != 0x16)
+                if (connect.Method != "CONNECT")
                 {
-                    // Not a TLS handshake: the client treats us as its proxy.
-                    Head connect = await ReadHead(net).ConfigureAwait(false);
-                    if (connect == null)
-                    {
-                        return;
-                    }
-                    if (connect.Method != "CONNECT")
-                    {
-                        await WriteStatus(net, 400).ConfigureAwait(false);
-                        return;
-                    }
-                    if (!string.Equals(connect.Target, HostName + ":443", StringComparison.OrdinalIgnoreCase))
-                    {
-                        await WriteStatus(net, 502).ConfigureAwait(false);
-                        return;
-                    }
-                    tunnel = connect.Target;
-                    await Write(net, "HTTP/1.1 200 Connection Established\r\n\r\n").ConfigureAwait(false);
+                    await WriteStatus(net, 400).ConfigureAwait(false);
+                    return;
                 }
+                if (!string.Equals(connect.Target, HostName + ":443", StringComparison.OrdinalIgnoreCase))
+                {
+                    await WriteStatus(net, 502).ConfigureAwait(false);
+                    return;
+                }
+                string tunnel = connect.Target;
+                await Write(net, "HTTP/1.1 200 Connection Established\r\n\r\n").ConfigureAwait(false);
                 using (SslStream tls = new SslStream(net, false))
                 {
                     await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = Certificate }).ConfigureAwait(false);
@@ -340,14 +330,7 @@ namespace Gateway
 
             public string Header(string name)
             {
-                foreach (KeyValuePair<string, string> header in Headers)
-                {
-                    if (string.Equals(header.Key, name, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return header.Value;
-                    }
-                }
-                return null;
+                return GatewayRequest.Find(Headers, name);
             }
         }
     }
