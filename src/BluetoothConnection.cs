@@ -175,11 +175,13 @@ namespace com.calranix.api {
 
                     // If we got a partial packet, attempt to read it all
                     if (c > 0) {
-                        // Keeps appending while fewer than 256 bytes are gathered and more data
-                        // arrives within 50,000 µs (50 ms). A gap longer than that ends the
-                        // message.
-                        while (c < 256 && this.socket.Poll(50000, SelectMode.SelectRead)) {
-                            c += this.socket.Receive(data, c, data.Length - c, SocketFlags.None);
+                        // Keeps appending while fewer than 256 bytes are gathered, the buffer has
+                        // room and more data arrives within 50,000 µs (50 ms). A gap longer than
+                        // that, or a peer that closed (Receive gives 0), ends the message.
+                        int received = 1;
+                        while (c < 256 && c < data.Length && received > 0 && this.socket.Poll(50000, SelectMode.SelectRead)) {
+                            received = this.socket.Receive(data, c, data.Length - c, SocketFlags.None);
+                            c += received;
                             Logger.Log(LogLevel.Debug, "BytesRead: " + c);
                         }
                     }

@@ -51,6 +51,7 @@ namespace com.calranix.api {
 			} catch (Exception e) {
 				Logger.Log(LogLevel.Debug, "Unable to open bureau connection" + e.Message + " " + e.StackTrace);
 				SetInCommunication(false);
+				SetConnectionStatus(ConnectionStatus.Disconnected);
 			}
 			return false;
 		}

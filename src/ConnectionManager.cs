@@ -63,7 +63,8 @@ namespace com.calranix.api {
 
 		/// <summary>
 		/// Returns true without reopening when the active connection is for the same device Id and
-		/// automatic reconnection is on. Otherwise the old connection is torn down first.
+		/// is connected, or is connecting or initializing with automatic reconnection on. Otherwise
+		/// the old connection is torn down first.
 		/// </summary>
 		public bool Connect(Device device) {
 			if (!IsHardwareReady(device.ConnectionMethod)) {
@@ -191,13 +192,14 @@ namespace com.calranix.api {
 			Device deviceTest = GetDefaultDevice();
 			return (deviceTest != null) && (deviceTest.Id == device.Id) && 
 					(ActiveConnection != null) && 
-					(HapiManager.Settings.AutomaticReconnection) && (ActiveConnection.IsConnecting);
+					(ActiveConnection.ConnectionStatus == ConnectionStatus.Connected);
 		}
 
 		public bool IsConnectingTo(Device device) {
 			Device deviceTest = GetDefaultDevice();
 			return (deviceTest != null) && (deviceTest.Id == device.Id) && 
-					(HapiManager.Settings.AutomaticReconnection);
+					(HapiManager.Settings.AutomaticReconnection) && 
+					(ActiveConnection.IsConnecting || ActiveConnection.ConnectionStatus == ConnectionStatus.Initializing);
 		}
 
 		public Connection GetConnection(Device device) {

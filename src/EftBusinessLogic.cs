@@ -24,11 +24,7 @@ namespace com.calranix.api
 
         private InternetConnectionCreator internetConnectionCreator;
 
-        /// <summary>
-        /// Static, so GetPostman and all instances share whichever connection was passed to the
-        /// constructor last.
-        /// </summary>
-        private static EftConnection connection;
+        private readonly EftConnection connection;
 
         private static HttpClient httpClient;
 
@@ -51,14 +47,13 @@ namespace com.calranix.api
         private bool isBufferRequestSupported;
 
         /// <summary>
-        /// Sets the TLS versions for the whole process. It replaces the shared HttpClient and the
-        /// static connection, so every instance uses the most recently passed connection.
+        /// Sets the TLS versions for the whole process and replaces the shared HttpClient.
         /// </summary>
         public EftBusinessLogic(EftConnection eftConnection, InternetConnectionCreator internetConnectionCreator)
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls11;
              httpClient = new HttpClient();
-             EftBusinessLogic.connection = eftConnection;
+             this.connection = eftConnection;
              ourRandomNumber = Empty;
             storedTransactionResult = new TransactionResult();
             this.internetConnectionCreator = internetConnectionCreator;
@@ -66,7 +61,7 @@ namespace com.calranix.api
             isBufferRequestSupported = true;
         }
 
-        public static EftPostman GetPostman()
+        public EftPostman GetPostman()
         {
             return connection.GetEftPostman();
         }
@@ -208,7 +203,7 @@ namespace com.calranix.api
 
                     byte[] challengeResponseMessage = EftCommandParser.BuildSharedSecretChallengeResponse(connection.Device.SharedSecret, thisSessionsRandomNumber);
 
-                    Frame frameChallengeResponse = new Frame(code, challengeResponseMessage, EftStatus.EFT_INVALID_SIGNATURE, FrameTypeEnding.SingleFrame);
+                    Frame frameChallengeResponse = new Frame(code, challengeResponseMessage, EftStatus.EFT_SUCCESS, FrameTypeEnding.SingleFrame);
 
                     ret = GetPostman().AddToWriteQueue(frameChallengeResponse.Prepare(MaxFrameSize));
 
@@ -723,6 +718,7 @@ namespace com.calranix.api
                             GetEventHandler().EndOfTransaction(new TransactionResult(Util.TamperedCardReader()), connection.Device);
                         }
                         // In this case we cancel whatever transaction we are in and silently ignore this.
+                        challengeSent = false;
                         GetPostman().TransactionDone();
                         ret = HandleFrame(Code.FinancialInitialisationRequest, new Dictionary<string, object>());
                         break;

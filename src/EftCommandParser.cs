@@ -161,10 +161,10 @@ namespace com.calranix.api {
                     },
                     frame.GetData());
             AddXmlElementsToMapResponse(dict);
-            // StatusCode is added after the XML merge with Add, so detail XML that already carries
-            // a StatusCode key makes this throw ArgumentException.
-            dict.Add(XmlTags.Tag(XmlTag.StatusCode),
-                    ((byte) frame.Status).ToString(CultureInfo.InvariantCulture));
+            // StatusCode is set after the XML merge, so the frame's status replaces any StatusCode
+            // the detail XML carries.
+            dict[XmlTags.Tag(XmlTag.StatusCode)] =
+                    ((byte) frame.Status).ToString(CultureInfo.InvariantCulture);
             return dict;
         }
         

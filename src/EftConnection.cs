@@ -6,10 +6,7 @@ namespace com.calranix.api {
     internal abstract class EftConnection : Connection {
         protected readonly EftProtocolProcessor Processor;
          
-        /// <summary>
-        /// Static, so constructing any connection replaces the postman for every instance.
-        /// </summary>
-        private static EftPostman postman;
+        private readonly EftPostman postman;
 
 		private Thread readingThread;
 		private EventWaitHandle OneEqualsOne;
@@ -131,6 +128,10 @@ namespace com.calranix.api {
                 isRunning = false;
             }
             if (!isRunning) {
+                // Made before the thread starts, so a StopThread that follows at once has a handle
+                // to wait on and a flag the loop sees.
+                OneEqualsOne = new EventWaitHandle(false, EventResetMode.ManualReset);
+                keepReaderThreadRunning = true;
                 readingThread.Start();
                 Logger.Log(LogLevel.Full, "Reading thread started");
                 isRunning = true;
@@ -152,8 +153,6 @@ namespace com.calranix.api {
         }
 
         public void RunReaderThread() {
-            OneEqualsOne = new EventWaitHandle(false, EventResetMode.ManualReset);
-            keepReaderThreadRunning = true;
             var buf = new byte[EftBusinessLogic.DEFAULT_DATA_LENGTH];
             while (keepReaderThreadRunning) {
                 try {

@@ -68,8 +68,8 @@ namespace com.calranix.api
         static BlockingCollection<ExtendedFrame> writingQueue = new BlockingCollection<ExtendedFrame>(new ConcurrentQueue<ExtendedFrame>());
         private readonly EftConnection eftConnection;
         /// <summary>
-        /// Created by the read thread when it starts and set when it leaves its loop. StopThread
-        /// waits on it.
+        /// Created by the read thread when it starts, replacing the one before, and set when it
+        /// leaves its loop. StopThread waits on it.
         /// </summary>
         private EventWaitHandle GIGGETY;
 
@@ -326,6 +326,7 @@ namespace com.calranix.api
         public void RunEftPostmanThread() 
         {
             Logger.Log(LogLevel.Debug, "Postman read thread running");
+            GIGGETY?.Dispose();
             GIGGETY = new EventWaitHandle(false, EventResetMode.ManualReset);
             keepReadThreadRunning = true;
             ExtendedFrame extendedFrame =  null;
@@ -391,7 +392,7 @@ namespace com.calranix.api
                                     {
                                         var task = eftConnection.Logic.DecodeFrame(extendedFrame.Frame);
                                         // Blocks until decoding ends. A failure arrives as an
-                                        // AggregateException and is only logged.
+                                        // AggregateException.
                                         var result = task.Result;
                                     }
                                     else
@@ -404,6 +405,9 @@ namespace com.calranix.api
                                 catch (Exception e)
                                 {
                                     Logger.Log(LogLevel.Debug, "Exception caught when decoding frame " + e.Message + " " + e.StackTrace);
+                                    // Its timeout is already cancelled, so the exchange ends here,
+                                    // as a timeout would end it.
+                                    Reset();
                                 }
                                 finally
                                 {
@@ -461,10 +465,15 @@ namespace com.calranix.api
                 } catch (Exception ex)
                 {
                     Logger.Log(LogLevel.Debug, "Exception caugth in EftPostman: " + ex.Message + " " + ex.StackTrace);
+                    // Timers of this session would otherwise reset the next one.
+                    timeoutHandler.CancelAllTimers();
                     Reset();
                     eftConnection.Reconnect();
                     keepReadThreadRunning = false;
                     keepWriteThreadRunning = false;
+                    // Wakes the write thread from Take, so it does not take the next session's
+                    // first frame.
+                    writingQueue.Add(null);
                     eftConnection.StopThread();
                 }
             }

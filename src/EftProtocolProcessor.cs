@@ -139,11 +139,21 @@ namespace com.calranix.api
                                     currentReadIndex = tmpEndIndex + 2 + 1;
                                     if (ValidateChecksum(currentData, currentReadIndex)) {
                                         Logger.Log(LogLevel.Full, "checksum valid, will process");
-                                        Frame receivedFrame = CreateFrameFromBuffer(currentData, currentReadIndex, wasMultipart);
-                                        // A continuation part carries no code, status or length,
-                                        // so the next frame is parsed without them.
-                                        wasMultipart = receivedFrame.IsMultipart();
-                                        eftEvent.OnEftEvent(FrameReceivedType.FrameReceived, receivedFrame);
+                                        try
+                                        {
+                                            Frame receivedFrame = CreateFrameFromBuffer(currentData, currentReadIndex, wasMultipart);
+                                            // A continuation part carries no code, status or length,
+                                            // so the next frame is parsed without them.
+                                            wasMultipart = receivedFrame.IsMultipart();
+                                            eftEvent.OnEftEvent(FrameReceivedType.FrameReceived, receivedFrame);
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            // A frame that cannot be read is answered like a bad
+                                            // checksum, and the buffer moves past it.
+                                            Logger.Log(LogLevel.Full, "Unreadable frame: " + e.Message);
+                                            eftEvent.OnEftEvent(FrameReceivedType.FaultyFrameReceived, null);
+                                        }
                                     }
                                     else
                                     {
@@ -305,6 +315,8 @@ namespace com.calranix.api
                                 return i;
                             }
                         }
+                        // Only a doubled DLE stays open; an unpaired DLE and its byte are done.
+                        insideExtendedData = current == Constants.DLE;
                     }
                 }
                 prev = current;

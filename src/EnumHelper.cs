@@ -14,7 +14,8 @@ namespace com.calranix.api
 
         /// <summary>
         /// On a null or empty name, or on any failure, result is the enum's zero value and false is
-        /// returned. GetName needs an exact field name, so an unknown name already fails there.
+        /// returned. The name must be a member's name (in any case with ignoreCase), so an unknown
+        /// name or a number already fails at the field lookup.
         /// </summary>
         public static bool TryParseName(Type enumType, string name, bool ignoreCase, out Object result)
         {
@@ -34,7 +35,7 @@ namespace com.calranix.api
 
             try
             {
-                string tmp = GetName(enumType, name);
+                string tmp = enumType.GetField(name, BindingFlags.Public | BindingFlags.Static | (ignoreCase ? BindingFlags.IgnoreCase : BindingFlags.Default)).Name;
                 result = Enum.Parse(enumType, tmp, ignoreCase);
             } catch (Exception e) {
                 Logger.Log(LogLevel.Debug, "Unable to parse Enum. Reason: " + e.Message);
@@ -76,7 +77,7 @@ namespace com.calranix.api
                         break;
 
                     case ValueType.String:
-	                    result = Enum.ToObject(enumType, value);
+	                    result = Enum.Parse(enumType, value, ignoreCase);
                         break;
 
                     default:
@@ -119,7 +120,7 @@ namespace com.calranix.api
 
         public static string[] GetNames(Type enumType)
         {
-            FieldInfo[] fields = enumType.GetFields();
+            FieldInfo[] fields = enumType.GetFields(BindingFlags.Static | BindingFlags.Public);
             string[] ret = new string[fields.Length];
             for (int i = 0; i < fields.Length; i++)
             {

@@ -142,6 +142,7 @@ namespace com.calranix.api
         /// Duplicates are detected with List.Contains, which uses Equals. Returns false without
         /// adding when the listener is already present.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool RegisterEvents(Events.Required listener)
         {
             if (requiredList.Contains(listener))
@@ -153,6 +154,7 @@ namespace com.calranix.api
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool RegisterEvents(Events.Status listener)
         {
             if (statusList.Contains(listener))
@@ -164,6 +166,7 @@ namespace com.calranix.api
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool RegisterEvents(Events.Log listener)
         {
             if (logList.Contains(listener))
@@ -175,6 +178,7 @@ namespace com.calranix.api
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool RegisterEvents(Events.PendingResults listener)
         {
             if (pendingList.Contains(listener))
@@ -186,6 +190,7 @@ namespace com.calranix.api
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool RegisterEvents(Events.ReportResult listener)
         {
             if (reportList.Contains(listener))
@@ -201,26 +206,31 @@ namespace com.calranix.api
         /// Returns false when the listener was not registered. Work items already queued for it
         /// still run.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool UnregisterEvents(Events.Required listener)
         {
             return requiredList.Remove(listener);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool UnregisterEvents(Events.Status listener)
         {
             return statusList.Remove(listener);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool UnregisterEvents(Events.Log listener)
         {
             return logList.Remove(listener);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool UnregisterEvents(Events.PendingResults listener)
         {
             return pendingList.Remove(listener);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool UnregisterEvents(Events.ReportResult listener)
         {
             return reportList.Remove(listener);
@@ -321,6 +331,7 @@ namespace com.calranix.api
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void ReportResult(TypeOfResult type, string report, DeviceStatus status, Device device)
         {
             foreach (Events.ReportResult r in reportList)

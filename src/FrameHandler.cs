@@ -70,8 +70,10 @@ namespace com.calranix.api
             desiredFinancialStatus = (FinancialStatus)((financialStatus == 0 || financialStatus == 1) ? financialStatus + 1 : 1);
 
             // The thousands digit picks the verification method the same way. A 2 also marks the
-            // transaction as recovered, e.g. 2500 gives recovered with method value 1.
+            // transaction as recovered, e.g. 2500 gives recovered with method value 1; any other
+            // amount clears the mark.
             int authenticationMethod = 0;
+            recoveredTransaction = false;
             if (stringAmount.Length > 3)
             {
                 authenticationMethod = stringAmount.ToCharArray()[stringAmount.Length - 4] - '0';
@@ -284,7 +286,7 @@ namespace com.calranix.api
         const uint CALG_HMAC = (ALG_CLASS_HASH | ALG_TYPE_ANY | ALG_SID_HMAC);
         const uint CALG_RC2 = (ALG_CLASS_DATA_ENCRYPT | ALG_TYPE_BLOCK | ALG_SID_RC2);
         const uint CALG_SHA_256 = (ALG_CLASS_HASH | ALG_TYPE_ANY | ALG_SID_SHA_256);
-        const uint PROV_RSA_FULL = 1;
+        const uint PROV_RSA_AES = 24;
         const uint CRYPT_VERIFYCONTEXT = 0xF0000000;
         const byte PLAINTEXTKEYBLOB = 0x8;
         const byte CUR_BLOB_VERSION = 2;
@@ -299,8 +301,9 @@ namespace com.calranix.api
         private static Crypto.SecretHolder PosHmac(byte[] ss, byte[] randomNumber)
         {
             
-            // Acquire a cryptographic provider context handle
-            Win32.CryptAcquireContext(ref hProv, null, null, PROV_RSA_FULL, CRYPT_VERIFYCONTEXT);
+            // Acquire a cryptographic provider context handle; the AES provider is the one that
+            // has SHA-256.
+            Win32.CryptAcquireContext(ref hProv, null, null, PROV_RSA_AES, CRYPT_VERIFYCONTEXT);
 
             MemoryStream stream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(stream);
@@ -328,8 +331,10 @@ namespace com.calranix.api
             Win32.CryptCreateHash(hProv, CALG_HMAC, hKey, 0, ref hHash);
 
             stream = new MemoryStream();
-            // The serialized id selects SHA-256 as the HMAC's hash.
+            // HMAC_INFO: the id selecting SHA-256 as the HMAC's hash, then null inner and outer
+            // strings with zero lengths, five pointer-sized slots in all.
             new BinaryWriter(stream).Write(CALG_SHA_256);
+            stream.SetLength(5 * IntPtr.Size);
             Win32.CryptSetHashParam(hHash, HP_HMAC_INFO, stream.ToArray(), 0);
 
             stream = new MemoryStream();

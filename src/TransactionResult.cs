@@ -240,8 +240,7 @@ namespace com.calranix.api
             }
 
             // cardTypeIdObj is reused as a scratch variable from here on. For these last fields, a
-            // missing key leaves the property at its default: null for strings, zero for
-            // DueAmount.
+            // missing key leaves the property at its default: "" for strings, zero for DueAmount.
             if (transaction.TryGetValue(XmlTags.Tag(XmlTag.ChipTransactionReport), out cardTypeIdObj))
             {
 				if (!string.IsNullOrEmpty(cardTypeIdObj))
@@ -512,15 +511,15 @@ namespace com.calranix.api
             private set { deviceStatus = value; }
         }
 
-        public string CardToken { get; private set; }
+        public string CardToken { get; private set; } = "";
 
-        public string ExpiryDateMMYY { get; private set; }
+        public string ExpiryDateMMYY { get; private set; } = "";
 
-        public string MaskedCardNumber { get; private set; }
+        public string MaskedCardNumber { get; private set; } = "";
 
         public Balance Balance { get; private set; }
 
-        public String ChipTransactionReport { get; private set; }
+        public String ChipTransactionReport { get; private set; } = "";
 
         public BigInteger DueAmount { get; private set; }
     }

@@ -16,13 +16,16 @@ namespace com.calranix.api
 		}
 
 		/// <summary>
-		/// Work is stopped before Close. An IOException from either call is logged and not
-		/// rethrown.
+		/// Work is stopped before Close, and Close runs even when stopping throws. An IOException
+		/// from either call is logged and not rethrown.
 		/// </summary>
 		public override void OnDisconnect (){
 			try{
-				StopWorking(true);
-				Close();
+				try{
+					StopWorking(true);
+				}finally{
+					Close();
+				}
 			}catch(IOException e){
 				Logger.Log(e.ToString());
 			}

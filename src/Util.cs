@@ -368,7 +368,7 @@ namespace com.calranix.api
 
         public static void SerializeObject<T>(string filename, T obj) {
             // FileMode.Create overwrites any existing file.
-            Stream stream = File.Open(filename, FileMode.Create);
+            using Stream stream = File.Open(filename, FileMode.Create);
 
             DataContractSerializer serializer = new DataContractSerializer(typeof(T));
             serializer.WriteObject(stream, obj);
@@ -379,7 +379,7 @@ namespace com.calranix.api
         {
 
             // FileMode.Open throws when the file does not exist.
-            Stream stream = File.Open(filename, FileMode.Open);
+            using Stream stream = File.Open(filename, FileMode.Open);
             DataContractSerializer serializer = new DataContractSerializer(typeof(T));
 
             T obj = (T)serializer.ReadObject(stream);

@@ -178,9 +178,8 @@ namespace Costura
                     nullCache[e.Name] = true;
                 }
 
-                // Exact equality with Retargetable: names carrying other flags as well skip this
-                // fallback.
-                if (requestedAssemblyName.Flags == AssemblyNameFlags.Retargetable)
+                // Only the Retargetable bit is tested; names may carry other flags as well.
+                if ((requestedAssemblyName.Flags & AssemblyNameFlags.Retargetable) != 0)
                 {
                     assembly = Assembly.Load(requestedAssemblyName);
                 }

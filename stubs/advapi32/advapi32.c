@@ -3,7 +3,8 @@
  * makes through src/native/Win32.cs: an HMAC-SHA256 keyed with a PLAINTEXTKEYBLOB, computed for
  * real with OpenSSL's libcrypto. advapi32.targets builds it into advapi32.dll beside the assembly,
  * where .NET's loader finds it. Only what PosHmac calls is here; a hash gathers its data and the
- * HMAC is taken when HP_HASHVAL is read.
+ * HMAC is taken when HP_HASHVAL is read. As on Windows, SHA-256 is served only by a PROV_RSA_AES
+ * provider.
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -16,6 +17,7 @@
 #define HP_HASHVAL 2
 #define HP_HMAC_INFO 5
 #define CALG_SHA_256 0x800C
+#define PROV_RSA_AES 24
 
 typedef int BOOL;
 typedef uint32_t DWORD;
@@ -23,6 +25,7 @@ typedef uint32_t DWORD;
 struct key { DWORD len; unsigned char bytes[]; };
 
 struct hash {
+    DWORD provType;
     const struct key *key;
     const EVP_MD *md;
     unsigned char *data;
@@ -36,8 +39,8 @@ static DWORD read_dword(const unsigned char *p)
 
 EXPORT BOOL CryptAcquireContext(void **phProv, const char *container, const char *provider, DWORD provType, DWORD flags)
 {
-    static int provider_handle;
-    *phProv = &provider_handle;
+    static DWORD aes_provider = PROV_RSA_AES, other_provider;
+    *phProv = provType == PROV_RSA_AES ? &aes_provider : &other_provider;
     return 1;
 }
 
@@ -57,6 +60,7 @@ EXPORT BOOL CryptImportKey(void *hProv, const unsigned char *blob, DWORD blobLen
 EXPORT BOOL CryptCreateHash(void *hProv, DWORD algId, struct key *hKey, DWORD flags, struct hash **phHash)
 {
     struct hash *h = calloc(1, sizeof *h);
+    h->provType = *(const DWORD *)hProv;
     h->key = hKey;
     *phHash = h;
     return 1;
@@ -65,7 +69,7 @@ EXPORT BOOL CryptCreateHash(void *hProv, DWORD algId, struct key *hKey, DWORD fl
 /* HP_HMAC_INFO: the first field of HMAC_INFO names the inner hash; only SHA-256 is served. */
 EXPORT BOOL CryptSetHashParam(struct hash *h, DWORD param, const unsigned char *data, DWORD flags)
 {
-    if (param != HP_HMAC_INFO || read_dword(data) != CALG_SHA_256)
+    if (param != HP_HMAC_INFO || read_dword(data) != CALG_SHA_256 || h->provType != PROV_RSA_AES)
         return 0;
     h->md = EVP_sha256();
     return 1;

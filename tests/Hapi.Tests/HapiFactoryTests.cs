@@ -1,4 +1,6 @@
+using System;
 using System.Numerics;
+using System.Threading;
 using com.calranix.api;
 using Xunit;
 
@@ -14,6 +16,40 @@ namespace Hapi.Tests
             Assert.NotNull(hapi);
             Assert.False(hapi.AddRequiredEventHandler(listener));
             Assert.True(hapi.RemoveRequiredEventHandler(listener));
+        }
+
+        [Fact]
+        public void ListenersCanComeAndGoWhileEventsArePosted()
+        {
+            RecordingListener listener = new RecordingListener();
+            com.calranix.api.Hapi hapi = HapiFactory.GetAsyncInterface(listener);
+            Exception failure = null;
+            Thread poster = new Thread(() =>
+            {
+                try
+                {
+                    for (int i = 0; i < 20000; i++)
+                    {
+                        com.calranix.api.EventHandler.GetInstance().EndOfTransaction(null, null);
+                        com.calranix.api.EventHandler.GetInstance().ReportResult(TypeOfResult.STATUS, null, null, null);
+                    }
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+            });
+            poster.Start();
+            while (poster.IsAlive)
+            {
+                RecordingListener other = new RecordingListener();
+                hapi.AddRequiredEventHandler(other);
+                hapi.AddPendingReportEventHandler(other);
+                hapi.RemoveRequiredEventHandler(other);
+                hapi.RemovePendingReportEventHandler(other);
+            }
+            hapi.RemoveRequiredEventHandler(listener);
+            Assert.Null(failure);
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using com.calranix.api;
 using com.calranix.util;
 using Xunit;
@@ -70,6 +72,55 @@ namespace Hapi.Tests
             Assert.True(received.Events[0].Value.IsMultipart());
             Assert.Equal(150, received.Events[0].Value.ValidationLength);
             Assert.Equal(data, received.Events.SelectMany(e => e.Value.GetData()).ToArray());
+        }
+
+        [Fact]
+        public void FramesAfterCorruptBytesOrAnUnreadableFrameAreStillRead()
+        {
+            byte[] frame = new Frame(Code.SetLogLevelResponse, new byte[] { 1, 2, 3 }, EftStatus.EFT_SUCCESS, FrameTypeEnding.SingleFrame).Encapsulate();
+            byte[] tooShort = { Constants.DLE, Constants.STX, (byte) 'A', (byte) 'B', Constants.DLE, 0x03 };
+            tooShort = tooShort.Concat(Crypto.ProcessCrc(Crypto.Crc(tooShort, 2, tooShort.Length))).ToArray();
+            Received received = new Received();
+            EftProtocolProcessor processor = new EftProtocolProcessor(received);
+
+            byte[] wire = new byte[] { 0x41, Constants.DLE, 0x41 }.Concat(frame).ToArray();
+            processor.ProcessRawData(wire, wire.Length);
+            wire = tooShort.Concat(frame).ToArray();
+            processor.ProcessRawData(wire, wire.Length);
+
+            Assert.Equal(new[] { FrameReceivedType.FrameReceived, FrameReceivedType.FaultyFrameReceived, FrameReceivedType.FrameReceived },
+                received.Events.Select(e => e.Key));
+        }
+
+        [Fact]
+        public void EventInfoTakesTheFrameStatusEvenWhenItsDetailHasOne()
+        {
+            Frame eventInfo = TerminalStandIn.DetailResponse(Code.EventInfoResponse, "EventInfo",
+                new Dictionary<string, object> { { "StatusCode", "9" }, { "StatusMessage", "Authenticating" } });
+            Assert.Equal("1", EftCommandParser.ParseEventInfoResponse(eventInfo)["StatusCode"]);
+        }
+
+        [Fact]
+        public void ResultNamesAreReadWhateverTheirCase()
+        {
+            TransactionResult result = new TransactionResult(new Dictionary<string, string> {
+                { "TransactionType", "sale" }, { "FinancialStatus", "Authorised" }
+            });
+            Assert.Equal(TransactionType.SALE, result.Type);
+            Assert.Equal(FinancialStatus.AUTHORISED, result.FinStatus);
+        }
+
+        [Fact]
+        public void AHostConnectionThatCannotOpenIsLeftDisconnected()
+        {
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint) closed.LocalEndpoint).Port;
+            closed.Stop();
+            BureauConnection host = new BureauConnection(new Device("Bureau", "127.0.0.1", port.ToString(), ConnectionMethod.HTTPS, 5));
+
+            Assert.False(host.Open());
+            Assert.Equal(ConnectionStatus.Disconnected, host.ConnectionStatus);
         }
 
         [Fact]

@@ -18,10 +18,16 @@ namespace Hapi.Tests
             {
                 Assert.False(session.Hapi.Connect(null));
                 session.Connect();
-                Assert.True(session.Hapi.Disconnect());
-                session.Listener.WaitFor<ConnectionStatus>("Connection", s => s == ConnectionStatus.Disconnected);
                 var statuses = session.Listener.All<ConnectionStatus>("Connection");
                 Assert.True(statuses.IndexOf(ConnectionStatus.Initializing) < statuses.IndexOf(ConnectionStatus.Connected));
+
+                // Connecting again to the connected device only reports Connected once more.
+                session.Listener.Clear();
+                Assert.True(session.Hapi.Connect(session.Device));
+                session.Listener.WaitFor<ConnectionStatus>("Connection", s => s == ConnectionStatus.Connected, 5000);
+                Assert.True(session.Hapi.Disconnect());
+                session.Listener.WaitFor<ConnectionStatus>("Connection", s => s == ConnectionStatus.Disconnected);
+                Assert.DoesNotContain(ConnectionStatus.Initializing, session.Listener.All<ConnectionStatus>("Connection"));
             }
         }
 

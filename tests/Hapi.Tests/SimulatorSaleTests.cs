@@ -48,6 +48,8 @@ namespace Hapi.Tests
                     Assert.True(session.Hapi.SaleAndTokenizeCard(new BigInteger(1250), Currency.GBP));
                     Assert.Equal(TransactionType.SALE, session.Listener.WaitFor<TransactionResult>("End").Type);
                     Assert.Contains(SimulatorReads(session), data => data.Contains("F000") && data.Contains("<tokenizeCard>1</tokenizeCard>"));
+                    // The SDK's answer to the simulator's challenge carries a success status.
+                    Assert.Contains(SimulatorReads(session), data => data.Contains("R0210001"));
                 }
                 finally
                 {

@@ -82,6 +82,23 @@ namespace Hapi.Tests
             }), EftStatus.EFT_SUCCESS, FrameTypeEnding.SingleFrame);
         }
 
+        /// <summary>Writes bytes as they are, outside the frame and ACK order.</summary>
+        public void SendRaw(params byte[] bytes)
+        {
+            Write(bytes);
+        }
+
+        /// <summary>Goes out of range and closes the link right after writing the given bytes.</summary>
+        public void DropLink(params byte[] last)
+        {
+            BluetoothRadio.TakeOutOfRange(Address);
+            lock (writeLock)
+            {
+                client.GetStream().Write(last, 0, last.Length);
+                client.Dispose();
+            }
+        }
+
         private Frame InitResponse()
         {
             Dictionary<string, object> detail = new Dictionary<string, object>();
