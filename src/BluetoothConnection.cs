@@ -178,9 +178,11 @@ namespace com.calranix.api {
                         // Keeps appending while fewer than 256 bytes are gathered, the buffer has
                         // room and more data arrives within 50,000 µs (50 ms). A gap longer than
                         // that, or a peer that closed (Receive gives 0), ends the message.
-                        int received = 1;
-                        while (c < 256 && c < data.Length && received > 0 && this.socket.Poll(50000, SelectMode.SelectRead)) {
-                            received = this.socket.Receive(data, c, data.Length - c, SocketFlags.None);
+                        while (c < 256 && c < data.Length && this.socket.Poll(50000, SelectMode.SelectRead)) {
+                            int received = this.socket.Receive(data, c, data.Length - c, SocketFlags.None);
+                            if (received == 0) {
+                                break;
+                            }
                             c += received;
                             Logger.Log(LogLevel.Debug, "BytesRead: " + c);
                         }

@@ -153,7 +153,7 @@ namespace Hapi.Tests
                 DateTime financialTimeout = DateTime.UtcNow.AddSeconds(45);
 
                 session.Listener.Clear();
-                terminal.SendRaw(Constants.DLE, Constants.END_OF_SESSION);
+                terminal.Write(new[] { Constants.DLE, Constants.END_OF_SESSION });
                 session.Listener.WaitFor<ConnectionStatus>("Connection", s => s == ConnectionStatus.Connected);
                 session.WaitIdle();
 

@@ -82,12 +82,6 @@ namespace Hapi.Tests
             }), EftStatus.EFT_SUCCESS, FrameTypeEnding.SingleFrame);
         }
 
-        /// <summary>Writes bytes as they are, outside the frame and ACK order.</summary>
-        public void SendRaw(params byte[] bytes)
-        {
-            Write(bytes);
-        }
-
         /// <summary>Goes out of range and closes the link right after writing the given bytes.</summary>
         public void DropLink(params byte[] last)
         {
@@ -215,7 +209,8 @@ namespace Hapi.Tests
             }
         }
 
-        private void Write(byte[] bytes)
+        /// <summary>Writes bytes as they are; a test may call it outside the frame and ACK order.</summary>
+        public void Write(byte[] bytes)
         {
             lock (writeLock)
             {
