@@ -1,9 +1,8 @@
 namespace com.calranix.api
 {
     /// <summary>
-    /// Each member's value is its ISO 4217 numeric code. The attribute repeats that number, often
-    /// in hex; for example, EUR's 0x3d2 is 978 and GBP's 0x33a is 826. Keep the two in step when
-    /// editing.
+    /// Each member's value is its ISO 4217 numeric code. The attribute repeats that number. Keep
+    /// the two in step when editing.
     /// </summary>
     public enum Currency
     {
@@ -16,310 +15,310 @@ namespace com.calranix.api
         AFN = 971,
         [CurrencyAttr("ALL", 8, "Lek", 2, "Lek")]
         ALL = 8,
-        [CurrencyAttr("AMD", 0x33, "", 0, "Armenian dram")]
+        [CurrencyAttr("AMD", 51, "", 0, "Armenian dram")]
         AMD = 51,
-        [CurrencyAttr("ANG", 0x214, "ƒ", 2, "Netherlands Antillean guilder")]
+        [CurrencyAttr("ANG", 532, "ƒ", 2, "Netherlands Antillean guilder")]
         ANG = 532,
         [CurrencyAttr("AOA", 973, "", 1, "Kwanza")]
         AOA = 973,
-        [CurrencyAttr("ARS", 0x20, "$", 2, "Argentine peso")]
+        [CurrencyAttr("ARS", 32, "$", 2, "Argentine peso")]
         ARS = 32,
-        [CurrencyAttr("AUD", 0x24, "$", 2, "Australian dollar")]
+        [CurrencyAttr("AUD", 36, "$", 2, "Australian dollar")]
         AUD = 36,
-        [CurrencyAttr("AWG", 0x215, "ƒ", 2, "Aruban guilder")]
+        [CurrencyAttr("AWG", 533, "ƒ", 2, "Aruban guilder")]
         AWG = 533,
-        [CurrencyAttr("AZN", 0x3b0, "ман", 2, "Azerbaijanian manat")]
+        [CurrencyAttr("AZN", 944, "ман", 2, "Azerbaijanian manat")]
         AZN = 944,
-        [CurrencyAttr("BAM", 0x3d1, "KM", 2, "Convertible marks")]
+        [CurrencyAttr("BAM", 977, "KM", 2, "Convertible marks")]
         BAM = 977,
-        [CurrencyAttr("BBD", 0x34, "$", 2, "Barbados dollar")]
+        [CurrencyAttr("BBD", 52, "$", 2, "Barbados dollar")]
         BBD = 52,
         [CurrencyAttr("BDT", 50, "৳", 2, "Bangladeshi taka")]
         BDT = 50,
-        [CurrencyAttr("BGN", 0x3cf, "лв", 2, "Bulgarian lev")]
+        [CurrencyAttr("BGN", 975, "лв", 2, "Bulgarian lev")]
         BGN = 975,
         /// <summary>
         /// BHD lists 3 decimal places; most entries list 2, and some list 0 or 1.
         /// </summary>
-        [CurrencyAttr("BHD", 0x30, "BD", 3, "Bahraini dinar")]
+        [CurrencyAttr("BHD", 48, "BD", 3, "Bahraini dinar")]
         BHD = 48,
-        [CurrencyAttr("BIF", 0x6c, "FBu", 0, "Burundian franc")]
+        [CurrencyAttr("BIF", 108, "FBu", 0, "Burundian franc")]
         BIF = 108,
         [CurrencyAttr("BMD", 60, "$", 2, "Bermudian dollar")]
         BMD = 60,
-        [CurrencyAttr("BND", 0x60, "$", 2, "Brunei dollar")]
+        [CurrencyAttr("BND", 96, "$", 2, "Brunei dollar")]
         BND = 96,
-        [CurrencyAttr("BOB", 0x44, "$b", 2, "Boliviano")]
+        [CurrencyAttr("BOB", 68, "$b", 2, "Boliviano")]
         BOB = 68,
-        [CurrencyAttr("BOV", 0x3d8, "", 2, "Bolivian Mvdol (funds code)")]
+        [CurrencyAttr("BOV", 984, "", 2, "Bolivian Mvdol (funds code)")]
         BOV = 984,
-        [CurrencyAttr("BRL", 0x3da, "R$", 2, "Brazilian real")]
+        [CurrencyAttr("BRL", 986, "R$", 2, "Brazilian real")]
         BRL = 986,
-        [CurrencyAttr("BSD", 0x2c, "$", 2, "Bahamian dollar")]
+        [CurrencyAttr("BSD", 44, "$", 2, "Bahamian dollar")]
         BSD = 44,
-        [CurrencyAttr("BTN", 0x40, "", 2, "Ngultrum")]
+        [CurrencyAttr("BTN", 64, "", 2, "Ngultrum")]
         BTN = 64,
-        [CurrencyAttr("BWP", 0x48, "", 2, "Pula")]
+        [CurrencyAttr("BWP", 72, "", 2, "Pula")]
         BWP = 72,
-        [CurrencyAttr("BYR", 0x3ce, "p.", 0, "Belarusian ruble")]
+        [CurrencyAttr("BYR", 974, "p.", 0, "Belarusian ruble")]
         BYR = 974,
-        [CurrencyAttr("BZD", 0x54, "BZ$", 2, "Belize dollar")]
+        [CurrencyAttr("BZD", 84, "BZ$", 2, "Belize dollar")]
         BZD = 84,
-        [CurrencyAttr("CAD", 0x7c, "$", 2, "Canadian dollar")]
+        [CurrencyAttr("CAD", 124, "$", 2, "Canadian dollar")]
         CAD = 124,
-        [CurrencyAttr("CDF", 0x3d0, "", 2, "Franc Congolais")]
+        [CurrencyAttr("CDF", 976, "", 2, "Franc Congolais")]
         CDF = 976,
-        [CurrencyAttr("CHF", 0x2f4, "CHF", 2, "Swiss franc")]
+        [CurrencyAttr("CHF", 756, "CHF", 2, "Swiss franc")]
         CHF = 756,
-        [CurrencyAttr("CLP", 0x98, "$", 0, "Chilean peso")]
+        [CurrencyAttr("CLP", 152, "$", 0, "Chilean peso")]
         CLP = 152,
         /// <summary>
         /// CNY is listed with 1 decimal place.
         /// </summary>
-        [CurrencyAttr("CNY", 0x9c, "¥", 1, "Chinese Yuan")]
+        [CurrencyAttr("CNY", 156, "¥", 1, "Chinese Yuan")]
         CNY = 156,
         [CurrencyAttr("COP", 170, "$", 0, "Colombian peso")]
         COP = 170,
-        [CurrencyAttr("COU", 0x3ca, "", 2, "Unidad de Valor Real")]
+        [CurrencyAttr("COU", 970, "", 2, "Unidad de Valor Real")]
         COU = 970,
-        [CurrencyAttr("CRC", 0xbc, "₡", 2, "Costa Rican colon")]
+        [CurrencyAttr("CRC", 188, "₡", 2, "Costa Rican colon")]
         CRC = 188,
-        [CurrencyAttr("CUC", 0x3a3, "$MN", 2, "Cuban convertible peso")]
+        [CurrencyAttr("CUC", 931, "$MN", 2, "Cuban convertible peso")]
         CUC = 931,
-        [CurrencyAttr("CUP", 0xc0, "₱", 2, "Cuban peso")]
+        [CurrencyAttr("CUP", 192, "₱", 2, "Cuban peso")]
         CUP = 192,
-        [CurrencyAttr("CVE", 0x84, "", 2, "Cape Verde escudo")]
+        [CurrencyAttr("CVE", 132, "", 2, "Cape Verde escudo")]
         CVE = 132,
-        [CurrencyAttr("CZK", 0xcb, "Kč", 2, "Czech Koruna")]
+        [CurrencyAttr("CZK", 203, "Kč", 2, "Czech Koruna")]
         CZK = 203,
-        [CurrencyAttr("DJF", 0x106, "", 0, "Djibouti franc")]
+        [CurrencyAttr("DJF", 262, "", 0, "Djibouti franc")]
         DJF = 262,
-        [CurrencyAttr("DKK", 0xd0, "kr", 2, "Danish krone")]
+        [CurrencyAttr("DKK", 208, "kr", 2, "Danish krone")]
         DKK = 208,
-        [CurrencyAttr("DOP", 0xd6, "RD$", 2, "Dominican peso")]
+        [CurrencyAttr("DOP", 214, "RD$", 2, "Dominican peso")]
         DOP = 214,
         [CurrencyAttr("DZD", 12, "", 2, "Algerian dinar")]
         DZD = 12,
         [CurrencyAttr("EGP", 818, "£", 2, "Egyptian pound")]
         EGP = 818,
-        [CurrencyAttr("ERN", 0xe8, "", 2, "Nakfa")]
+        [CurrencyAttr("ERN", 232, "", 2, "Nakfa")]
         ERN = 232,
         [CurrencyAttr("ETB", 230, "", 2, "Ethiopian birr")]
         ETB = 230,
-        [CurrencyAttr("EUR", 0x3d2, "€", 2, "euro")]
+        [CurrencyAttr("EUR", 978, "€", 2, "euro")]
         EUR = 978,
-        [CurrencyAttr("FJD", 0xf2, "$", 2, "Fiji dollar")]
+        [CurrencyAttr("FJD", 242, "$", 2, "Fiji dollar")]
         FJD = 242,
-        [CurrencyAttr("FKP", 0xee, "£", 2, "Falkland Islands pound")]
+        [CurrencyAttr("FKP", 238, "£", 2, "Falkland Islands pound")]
         FKP = 238,
-        [CurrencyAttr("GBP", 0x33a, "£", 2, "Pound sterling")]
+        [CurrencyAttr("GBP", 826, "£", 2, "Pound sterling")]
         GBP = 826,
-        [CurrencyAttr("GEL", 0x3d5, "", 2, "Lari")]
+        [CurrencyAttr("GEL", 981, "", 2, "Lari")]
         GEL = 981,
-        [CurrencyAttr("GHS", 0x3a8, "", 2, "Cedi")]
+        [CurrencyAttr("GHS", 936, "", 2, "Cedi")]
         GHS = 936,
-        [CurrencyAttr("GIP", 0x124, "£", 2, "Gibraltar pound")]
+        [CurrencyAttr("GIP", 292, "£", 2, "Gibraltar pound")]
         GIP = 292,
         [CurrencyAttr("GMD", 270, "", 2, "Dalasi")]
         GMD = 270,
-        [CurrencyAttr("GNF", 0x144, "", 0, "Guinea franc")]
+        [CurrencyAttr("GNF", 324, "", 0, "Guinea franc")]
         GNF = 324,
         [CurrencyAttr("GTQ", 320, "Q", 2, "Quetzal")]
         GTQ = 320,
-        [CurrencyAttr("GYD", 0x148, "$", 2, "Guyana dollar")]
+        [CurrencyAttr("GYD", 328, "$", 2, "Guyana dollar")]
         GYD = 328,
-        [CurrencyAttr("HKD", 0x158, "$", 2, "Hong Kong dollar")]
+        [CurrencyAttr("HKD", 344, "$", 2, "Hong Kong dollar")]
         HKD = 344,
         [CurrencyAttr("HNL", 340, "L", 2, "Lempira")]
         HNL = 340,
-        [CurrencyAttr("HRK", 0xbf, "kn", 2, "Croatian kuna")]
+        [CurrencyAttr("HRK", 191, "kn", 2, "Croatian kuna")]
         HRK = 191,
-        [CurrencyAttr("HTG", 0x14c, "", 2, "Haiti gourde")]
+        [CurrencyAttr("HTG", 332, "", 2, "Haiti gourde")]
         HTG = 332,
-        [CurrencyAttr("HUF", 0x15c, "Ft", 2, "Forint")]
+        [CurrencyAttr("HUF", 348, "Ft", 2, "Forint")]
         HUF = 348,
         [CurrencyAttr("IDR", 360, "Rp", 0, "Rupiah")]
         IDR = 360,
-        [CurrencyAttr("ILS", 0x178, "₪", 2, "Israeli new sheqel")]
+        [CurrencyAttr("ILS", 376, "₪", 2, "Israeli new sheqel")]
         ILS = 376,
-        [CurrencyAttr("INR", 0x164, "₹", 2, "Indian rupee")]
+        [CurrencyAttr("INR", 356, "₹", 2, "Indian rupee")]
         INR = 356,
-        [CurrencyAttr("IQD", 0x170, "", 0, "Iraqi dinar")]
+        [CurrencyAttr("IQD", 368, "", 0, "Iraqi dinar")]
         IQD = 368,
-        [CurrencyAttr("IRR", 0x16c, "﷼", 0, "Iranian rial")]
+        [CurrencyAttr("IRR", 364, "﷼", 0, "Iranian rial")]
         IRR = 364,
-        [CurrencyAttr("ISK", 0x160, "kr", 0, "Iceland krona")]
+        [CurrencyAttr("ISK", 352, "kr", 0, "Iceland krona")]
         ISK = 352,
-        [CurrencyAttr("JMD", 0x184, "J$", 2, "Jamaican dollar")]
+        [CurrencyAttr("JMD", 388, "J$", 2, "Jamaican dollar")]
         JMD = 388,
         [CurrencyAttr("JOD", 400, "", 3, "Jordanian dinar")]
         JOD = 400,
         /// <summary>
         /// JPY uses 0 decimal places.
         /// </summary>
-        [CurrencyAttr("JPY", 0x188, "¥", 0, "Japanese yen")]
+        [CurrencyAttr("JPY", 392, "¥", 0, "Japanese yen")]
         JPY = 392,
-        [CurrencyAttr("KES", 0x194, "", 2, "Kenyan shilling")]
+        [CurrencyAttr("KES", 404, "", 2, "Kenyan shilling")]
         KES = 404,
-        [CurrencyAttr("KGS", 0x1a1, "лв", 2, "Som")]
+        [CurrencyAttr("KGS", 417, "лв", 2, "Som")]
         KGS = 417,
-        [CurrencyAttr("KHR", 0x74, "៛", 0, "Riel")]
+        [CurrencyAttr("KHR", 116, "៛", 0, "Riel")]
         KHR = 116,
-        [CurrencyAttr("KMF", 0xae, "", 0, "Comoro franc")]
+        [CurrencyAttr("KMF", 174, "", 0, "Comoro franc")]
         KMF = 174,
-        [CurrencyAttr("KPW", 0x198, "₩", 0, "North Korean won")]
+        [CurrencyAttr("KPW", 408, "₩", 0, "North Korean won")]
         KPW = 408,
-        [CurrencyAttr("KRW", 0x19a, "₩", 0, "South Korean won")]
+        [CurrencyAttr("KRW", 410, "₩", 0, "South Korean won")]
         KRW = 410,
         [CurrencyAttr("KWD", 414, "", 3, "Kuwaiti dinar")]
         KWD = 414,
-        [CurrencyAttr("KYD", 0x88, "$", 2, "Cayman Islands dollar")]
+        [CurrencyAttr("KYD", 136, "$", 2, "Cayman Islands dollar")]
         KYD = 136,
-        [CurrencyAttr("KZT", 0x18e, "лв", 2, "Tenge")]
+        [CurrencyAttr("KZT", 398, "лв", 2, "Tenge")]
         KZT = 398,
-        [CurrencyAttr("LAK", 0x1a2, "₭", 0, "Kip")]
+        [CurrencyAttr("LAK", 418, "₭", 0, "Kip")]
         LAK = 418,
-        [CurrencyAttr("LBP", 0x1a6, "£", 0, "Lebanese pound")]
+        [CurrencyAttr("LBP", 422, "£", 0, "Lebanese pound")]
         LBP = 422,
-        [CurrencyAttr("LKR", 0x90, "₨", 2, "Sri Lanka rupee")]
+        [CurrencyAttr("LKR", 144, "₨", 2, "Sri Lanka rupee")]
         LKR = 144,
         [CurrencyAttr("LRD", 430, "$", 2, "Liberian dollar")]
         LRD = 430,
-        [CurrencyAttr("LSL", 0x1aa, "", 2, "Lesotho loti")]
+        [CurrencyAttr("LSL", 426, "", 2, "Lesotho loti")]
         LSL = 426,
         [CurrencyAttr("LTL", 440, "Lt", 2, "Lithuanian litas")]
         LTL = 440,
         [CurrencyAttr("LYD", 434, "", 3, "Libyan dinar")]
         LYD = 434,
-        [CurrencyAttr("MAD", 0x1f8, "", 2, "Moroccan dirham")]
+        [CurrencyAttr("MAD", 504, "", 2, "Moroccan dirham")]
         MAD = 504,
-        [CurrencyAttr("MDL", 0x1f2, "", 2, "Moldovan leu")]
+        [CurrencyAttr("MDL", 498, "", 2, "Moldovan leu")]
         MDL = 498,
         [CurrencyAttr("MGA", 969, "Ar", 2, "Malagasy ariary")]
         MGA = 969,
-        [CurrencyAttr("MKD", 0x327, "ден", 2, "Denar")]
+        [CurrencyAttr("MKD", 807, "ден", 2, "Denar")]
         MKD = 807,
-        [CurrencyAttr("MMK", 0x68, "", 0, "Kyat")]
+        [CurrencyAttr("MMK", 104, "", 0, "Kyat")]
         MMK = 104,
-        [CurrencyAttr("MNT", 0x1f0, "₮", 2, "Tughrik")]
+        [CurrencyAttr("MNT", 496, "₮", 2, "Tughrik")]
         MNT = 496,
-        [CurrencyAttr("MOP", 0x1be, "", 1, "Pataca")]
+        [CurrencyAttr("MOP", 446, "", 1, "Pataca")]
         MOP = 446,
-        [CurrencyAttr("MRO", 0x1de, "UM", 2, "Mauritanian ouguiya")]
+        [CurrencyAttr("MRO", 478, "UM", 2, "Mauritanian ouguiya")]
         MRO = 478,
         [CurrencyAttr("MUR", 480, "₨", 2, "Mauritius rupee")]
         MUR = 480,
-        [CurrencyAttr("MVR", 0x1ce, "", 2, "Rufiyaa")]
+        [CurrencyAttr("MVR", 462, "", 2, "Rufiyaa")]
         MVR = 462,
-        [CurrencyAttr("MWK", 0x1c6, "", 2, "Kwacha")]
+        [CurrencyAttr("MWK", 454, "", 2, "Kwacha")]
         MWK = 454,
-        [CurrencyAttr("MXN", 0x1e4, "$", 2, "Mexican peso")]
+        [CurrencyAttr("MXN", 484, "$", 2, "Mexican peso")]
         MXN = 484,
-        [CurrencyAttr("MXV", 0x3d3, "", 2, "Mexican Unidad de Inversion")]
+        [CurrencyAttr("MXV", 979, "", 2, "Mexican Unidad de Inversion")]
         MXV = 979,
-        [CurrencyAttr("MYR", 0x1ca, "RM", 2, "Malaysian ringgit")]
+        [CurrencyAttr("MYR", 458, "RM", 2, "Malaysian ringgit")]
         MYR = 458,
-        [CurrencyAttr("MZN", 0x3af, "MT", 2, "Metical")]
+        [CurrencyAttr("MZN", 943, "MT", 2, "Metical")]
         MZN = 943,
-        [CurrencyAttr("NAD", 0x204, "$", 2, "Namibian dollar")]
+        [CurrencyAttr("NAD", 516, "$", 2, "Namibian dollar")]
         NAD = 516,
         [CurrencyAttr("NGN", 566, "₦", 2, "Naira")]
         NGN = 566,
-        [CurrencyAttr("NIO", 0x22e, "C$", 2, "Cordoba oro")]
+        [CurrencyAttr("NIO", 558, "C$", 2, "Cordoba oro")]
         NIO = 558,
-        [CurrencyAttr("NOK", 0x242, "kr", 2, "Norwegian krone")]
+        [CurrencyAttr("NOK", 578, "kr", 2, "Norwegian krone")]
         NOK = 578,
-        [CurrencyAttr("NPR", 0x20c, "₨", 2, "Nepalese rupee")]
+        [CurrencyAttr("NPR", 524, "₨", 2, "Nepalese rupee")]
         NPR = 524,
-        [CurrencyAttr("NZD", 0x22a, "$", 2, "New Zealand dollar")]
+        [CurrencyAttr("NZD", 554, "$", 2, "New Zealand dollar")]
         NZD = 554,
-        [CurrencyAttr("OMR", 0x200, "﷼", 3, "Rial Omani")]
+        [CurrencyAttr("OMR", 512, "﷼", 3, "Rial Omani")]
         OMR = 512,
         [CurrencyAttr("PAB", 590, "B/.", 2, "Balboa")]
         PAB = 590,
-        [CurrencyAttr("PEN", 0x25c, "S/.", 2, "Nuevo sol")]
+        [CurrencyAttr("PEN", 604, "S/.", 2, "Nuevo sol")]
         PEN = 604,
-        [CurrencyAttr("PGK", 0x256, "", 2, "Kina")]
+        [CurrencyAttr("PGK", 598, "", 2, "Kina")]
         PGK = 598,
-        [CurrencyAttr("PHP", 0x260, "₱", 2, "Philippine peso")]
+        [CurrencyAttr("PHP", 608, "₱", 2, "Philippine peso")]
         PHP = 608,
-        [CurrencyAttr("PKR", 0x252, "₨", 2, "Pakistan rupee")]
+        [CurrencyAttr("PKR", 594, "₨", 2, "Pakistan rupee")]
         PKR = 586,
-        [CurrencyAttr("PLN", 0x3d9, "zł", 2, "Z?oty")]
+        [CurrencyAttr("PLN", 985, "zł", 2, "Z?oty")]
         PLN = 985,
         [CurrencyAttr("PYG", 600, "Gs", 0, "Guarani")]
         PYG = 600,
-        [CurrencyAttr("QAR", 0x27a, "﷼", 2, "Qatari rial")]
+        [CurrencyAttr("QAR", 634, "﷼", 2, "Qatari rial")]
         QAR = 634,
         [CurrencyAttr("RON", 946, "lei", 2, "Romanian new leu")]
         RON = 946,
         [CurrencyAttr("RSD", 941, "Дин.", 2, "Serbian dinar")]
         RSD = 941,
-        [CurrencyAttr("RUB", 0x283, "руб", 2, "Russian rouble")]
+        [CurrencyAttr("RUB", 643, "руб", 2, "Russian rouble")]
         RUB = 643,
-        [CurrencyAttr("RWF", 0x286, "", 0, "Rwanda franc")]
+        [CurrencyAttr("RWF", 646, "", 0, "Rwanda franc")]
         RWF = 646,
-        [CurrencyAttr("SAR", 0x2aa, "﷼", 2, "Saudi riyal")]
+        [CurrencyAttr("SAR", 682, "﷼", 2, "Saudi riyal")]
         SAR = 682,
         [CurrencyAttr("SBD", 90, "$", 2, "Solomon Islands dollar")]
         SBD = 90,
-        [CurrencyAttr("SCR", 0x2b2, "₨", 2, "Seychelles rupee")]
+        [CurrencyAttr("SCR", 690, "₨", 2, "Seychelles rupee")]
         SCR = 690,
-        [CurrencyAttr("SDG", 0x3aa, "", 2, "Sudanese pound")]
+        [CurrencyAttr("SDG", 938, "", 2, "Sudanese pound")]
         SDG = 938,
-        [CurrencyAttr("SEK", 0x2f0, "kr", 2, "Swedish krona/kronor")]
+        [CurrencyAttr("SEK", 752, "kr", 2, "Swedish krona/kronor")]
         SEK = 752,
-        [CurrencyAttr("SGD", 0x2be, "$", 2, "Singapore dollar")]
+        [CurrencyAttr("SGD", 702, "$", 2, "Singapore dollar")]
         SGD = 702,
-        [CurrencyAttr("SHP", 0x28e, "£", 2, "Saint Helena pound")]
+        [CurrencyAttr("SHP", 654, "£", 2, "Saint Helena pound")]
         SHP = 654,
-        [CurrencyAttr("SLL", 0x2b6, "", 0, "Leone")]
+        [CurrencyAttr("SLL", 694, "", 0, "Leone")]
         SLL = 694,
         [CurrencyAttr("SOS", 706, "S", 2, "Somali shilling")]
         SOS = 706,
-        [CurrencyAttr("SRD", 0x3c8, "$", 2, "Surinam dollar")]
+        [CurrencyAttr("SRD", 968, "$", 2, "Surinam dollar")]
         SRD = 968,
         [CurrencyAttr("SSP", 728, "£", 2, "South Sudanese pound")]
         SSP = 728,
-        [CurrencyAttr("STD", 0x2a6, "Db", 0, "Dobra")]
+        [CurrencyAttr("STD", 678, "Db", 0, "Dobra")]
         STD = 678,
-        [CurrencyAttr("SYP", 0x2f8, "£", 2, "Syrian pound")]
+        [CurrencyAttr("SYP", 760, "£", 2, "Syrian pound")]
         SYP = 760,
-        [CurrencyAttr("SZL", 0x2ec, "", 2, "Lilangeni")]
+        [CurrencyAttr("SZL", 748, "", 2, "Lilangeni")]
         SZL = 748,
-        [CurrencyAttr("THB", 0x2fc, "฿", 2, "Baht")]
+        [CurrencyAttr("THB", 764, "฿", 2, "Baht")]
         THB = 764,
-        [CurrencyAttr("TJS", 0x3cc, "", 2, "Somoni")]
+        [CurrencyAttr("TJS", 972, "", 2, "Somoni")]
         TJS = 972,
         [CurrencyAttr("TMT", 934, "", 2, "Manat")]
         TMT = 934,
-        [CurrencyAttr("TND", 0x314, "", 3, "Tunisian dinar")]
+        [CurrencyAttr("TND", 788, "", 3, "Tunisian dinar")]
         TND = 788,
         [CurrencyAttr("TOP", 776, "T$", 2, "Pa'anga")]
         TOP = 776,
-        [CurrencyAttr("TRY", 0x3b5, "", 2, "Turkish lira")]
+        [CurrencyAttr("TRY", 949, "", 2, "Turkish lira")]
         TRY = 949,
         [CurrencyAttr("TTD", 780, "TT$", 2, "Trinidad and Tobago dollar")]
         TTD = 780,
-        [CurrencyAttr("TWD", 0x385, "NT$", 1, "New Taiwan dollar")]
+        [CurrencyAttr("TWD", 901, "NT$", 1, "New Taiwan dollar")]
         TWD = 901,
-        [CurrencyAttr("TZS", 0x342, "", 2, "Tanzanian shilling")]
+        [CurrencyAttr("TZS", 834, "", 2, "Tanzanian shilling")]
         TZS = 834,
-        [CurrencyAttr("UAH", 0x3d4, "₴", 2, "Hryvnia")]
+        [CurrencyAttr("UAH", 980, "₴", 2, "Hryvnia")]
         UAH = 980,
         [CurrencyAttr("UGX", 800, "USh", 0, "Uganda shilling")]
         UGX = 800,
         [CurrencyAttr("USD", 840, "$", 2, "US dollar")]
         USD = 840,
-        [CurrencyAttr("UZS", 0x35c, "лв", 2, "Uzbekistan som")]
+        [CurrencyAttr("UZS", 860, "лв", 2, "Uzbekistan som")]
         UZS = 860,
         [CurrencyAttr("VEF", 937, "Bs", 2, "Venezuelan bolivar fuerte")]
         VEF = 937,
-        [CurrencyAttr("VND", 0x2c0, "₫", 0, "Vietnamese Dong")]
+        [CurrencyAttr("VND", 704, "₫", 0, "Vietnamese Dong")]
         VND = 704,
-        [CurrencyAttr("VUV", 0x224, "", 0, "Vatu")]
+        [CurrencyAttr("VUV", 548, "", 0, "Vatu")]
         VUV = 548,
-        [CurrencyAttr("WST", 0x372, "", 2, "Samoan tala")]
+        [CurrencyAttr("WST", 882, "", 2, "Samoan tala")]
         WST = 882,
         [CurrencyAttr("XAF", 950, "FCFA", 0, "CFA franc BEAC")]
         XAF = 950,
@@ -329,7 +328,7 @@ namespace com.calranix.api
         XOF = 952,
         [CurrencyAttr("XPF", 953, "F", 0, "CFP franc")]
         XPF = 953,
-        [CurrencyAttr("YER", 0x376, "﷼", 0, "Yemeni rial")]
+        [CurrencyAttr("YER", 886, "﷼", 0, "Yemeni rial")]
         YER = 886,
         [CurrencyAttr("ZAR", 710, "R", 2, "South African rand")]
         ZAR = 710,
@@ -339,7 +338,7 @@ namespace com.calranix.api
         /// </summary>
         [CurrencyAttr("ZMW", 967, "ZK", 2, "Kwacha")]
         ZMW = 967,
-        [CurrencyAttr("ZWL", 0x3a4, "Z$", 2, "Zimbabwe dollar")]
+        [CurrencyAttr("ZWL", 932, "Z$", 2, "Zimbabwe dollar")]
         ZWL = 932,
         /// <summary>
         /// Unknown is 0, which matches no listed code. In C#, casting an unlisted number yields an
