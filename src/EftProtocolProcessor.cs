@@ -74,7 +74,7 @@ namespace com.calranix.api
                             if (currentData[currentReadIndex++] != Constants.DLE)
                             {
                                 Logger.Log(LogLevel.Debug, "First character read is not a DLE. Message must be corrupt. Attempting to find a valid header.");
-                                int tmpCurIndex = FindPattern(currentData, currentSize, currentReadIndex, (byte)Constants.STX, (byte)Constants.ACK, (byte)Constants.NAK, (byte)Constants.END_OF_SESSION);
+                                int tmpCurIndex = FindPattern(currentData, currentSize, currentReadIndex, Constants.STX, Constants.ACK, Constants.NAK, Constants.END_OF_SESSION);
                                 // FindPattern returns 0 for "not found". A real match is never at
                                 // index 0, since the search starts at 1.
                                 if (tmpCurIndex == 0)
@@ -131,7 +131,7 @@ namespace com.calranix.api
                             // Starts past DLE STX and returns the index of the ending byte: 0x17
                             // marks a part with more to follow. The two checksum bytes come after
                             // it, so an ending byte at 20 means a 23-byte frame.
-                            int tmpEndIndex = FindPattern(currentData, currentSize, 2, 0x17, 0x03);
+                            int tmpEndIndex = FindPattern(currentData, currentSize, 2, (byte) Frame.ControlCharacters.ETB, (byte) Frame.ControlCharacters.ETX);
                             if (tmpEndIndex > 0)
                             {
                                 if (tmpEndIndex + 2 + 1 <= currentSize)
@@ -200,7 +200,6 @@ namespace com.calranix.api
         /// </summary>
         private Frame CreateFrameFromBuffer(byte[] buffer, int size, bool wasMultipart)
         {
-            Frame frame;
             if (size < MIN_FRAME_SIZE)
             {
                 throw new ArgumentException("Frame read was too small.");
@@ -241,7 +240,7 @@ namespace com.calranix.api
                         {
                             throw new ArgumentException("Frame read was too small. Unable to read STATUS");
                         }
-                        if ((byte)EftStatuses.GetStatus(statusBytes) == 0)
+                        if (EftStatuses.GetStatus(statusBytes) == EftStatus.Unknown)
                         {
                             throw new ArgumentException("Frame read was too small.");
                         }
@@ -266,10 +265,9 @@ namespace com.calranix.api
             Array.Copy(buffer, size - 2 - 2, endBytes, 0, endBytes.Length);
             Array.Copy(buffer, size - 2, checkSumBytes, 0, endBytes.Length);
 
-            FrameTypeEnding frameTypeEnding = (endBytes[1] == 0x17 ? FrameTypeEnding.MultipartBody : FrameTypeEnding.SingleFrame);
+            FrameTypeEnding frameTypeEnding = (endBytes[1] == (byte) Frame.ControlCharacters.ETB ? FrameTypeEnding.MultipartBody : FrameTypeEnding.SingleFrame);
 
-            frame = new Frame(Codes.GetCode(codeBytes), content, EftStatuses.GetStatus(statusBytes), frameTypeEnding, Util.AsciiBytesToInt(lengthBytes));
-            return frame;
+            return new Frame(Codes.GetCode(codeBytes), content, EftStatuses.GetStatus(statusBytes), frameTypeEnding, Util.AsciiBytesToInt(lengthBytes));
         }
 
         /// <summary>
@@ -279,14 +277,14 @@ namespace com.calranix.api
         /// </summary>
         private bool ValidateChecksum(byte[] buffer, int length)
         {
-            byte[] checksum = new byte[length - 4];
-            Array.Copy(buffer, 2, checksum, 0, checksum.Length);
+            byte[] checkedBytes = new byte[length - 4];
+            Array.Copy(buffer, 2, checkedBytes, 0, checkedBytes.Length);
 
             byte[] checksumBuffer = new byte[2];
-            Array.Copy(buffer, 2 + checksum.Length, checksumBuffer, 0, 2);
+            Array.Copy(buffer, 2 + checkedBytes.Length, checksumBuffer, 0, 2);
 
             int sentCrc = Crypto.GetCrc(checksumBuffer);
-            int generatedCrc = Crypto.Crc(checksum, 0, checksum.Length);
+            int generatedCrc = Crypto.Crc(checkedBytes, 0, checkedBytes.Length);
 
             return sentCrc == generatedCrc;
         }

@@ -49,13 +49,13 @@ namespace com.calranix.api
         public void DecipherRequest(Frame frame)
         {
             MemoryStream stream = new MemoryStream(frame.DataBytes);
-            byte[] amount = new byte[2];
-            stream.Read(amount, 0, 2);
-            this.currency = Currencies.GetCurrency((int)Util.BcdToLong(amount));
+            byte[] buffer = new byte[2];
+            stream.Read(buffer, 0, 2);
+            this.currency = Currencies.GetCurrency((int)Util.BcdToLong(buffer));
 
-            amount = new byte[4];
-            stream.Read(amount, 0, 4);
-            this.sentAmount = Util.BinaryToInt(amount);
+            buffer = new byte[4];
+            stream.Read(buffer, 0, 4);
+            this.sentAmount = Util.BinaryToInt(buffer);
             String stringAmount = this.sentAmount.ToString();
 
 
@@ -86,10 +86,10 @@ namespace com.calranix.api
 
 
             // The first byte read here is discarded; the second holds the transaction id length.
-            amount = new byte[1];
-            stream.Read(amount, 0, 1);
-            stream.Read(amount, 0, 1);
-            int transactionIdLength = Util.BinaryToInt(amount);
+            buffer = new byte[1];
+            stream.Read(buffer, 0, 1);
+            stream.Read(buffer, 0, 1);
+            int transactionIdLength = Util.BinaryToInt(buffer);
             originalTransactionId = Util.ReadFromStream(stream, transactionIdLength, ParsingFormat.ALPHA);
         }
 
@@ -101,8 +101,7 @@ namespace com.calranix.api
         public List<Frame> GenerateResponse()
         {
             List<Frame> response = new List<Frame>();
-            Code code = frame.FrameCode;
-            switch (code)
+            switch (frame.FrameCode)
             {
                 case Code.CommandRequest:
                     response.Add(FrameHolder.CommandResponse);
@@ -199,15 +198,15 @@ namespace com.calranix.api
                     response.Add(new Frame(Code.SharedSecretChallengeResponse, BuildPosSecretChallengeResponse(this.connection.Device.SharedSecret, randomNumber), EftStatus.EFT_SUCCESS, FrameTypeEnding.SingleFrame));
                     break;
                 case Code.SharedSecretChallengeResponse:
-                    object d1, d2;
+                    object mxValue, zxValue;
                     var dict = EftCommandParser.ParseSharedSecretChallengeResponse(frame);
-                    dict.TryGetValue(ParsingRules.Name(ParsingRule.Mx_INFO_DATA), out d1);
-                    dict.TryGetValue(ParsingRules.Name(ParsingRule.Zx_INFO_DATA), out d2);
-                    byte[] posHmac = (byte[]) d1;
-                    byte[] terminalHmac = (byte[]) d2;
+                    dict.TryGetValue(ParsingRules.Name(ParsingRule.Mx_INFO_DATA), out mxValue);
+                    dict.TryGetValue(ParsingRules.Name(ParsingRule.Zx_INFO_DATA), out zxValue);
+                    byte[] mx = (byte[]) mxValue;
+                    byte[] zx = (byte[]) zxValue;
                     // On a failed check only the invalid-secret frame is sent and the transaction
                     // goes no further.
-                    if(!Crypto.VerifyHmac(ourRandomNumber, posHmac, terminalHmac, Util.HexToBytes("0102030405060708091011121314151617181920212223242526272829303132"))){
+                    if(!Crypto.VerifyHmac(ourRandomNumber, mx, zx, Util.HexToBytes(SimulationConnection.ss))){
                         response.Add(FrameHolder.InvalidSharedSecretResponse);
                         break;
                     }
@@ -316,16 +315,16 @@ namespace com.calranix.api
             writer.Write(CALG_RC2);
             writer.Write(ss.Length);
             // Copied in the original order; the bytes are not reversed.
-            byte[] reverseKey = new byte[ss.Length];
-            Array.Copy(ss, reverseKey, ss.Length);
-            writer.Write(reverseKey);
+            byte[] keyBytes = new byte[ss.Length];
+            Array.Copy(ss, keyBytes, ss.Length);
+            writer.Write(keyBytes);
 
 
 
-            byte[] kb = stream.ToArray();
+            byte[] keyBlob = stream.ToArray();
 
             // Create a symmetric key using the key blob.
-            Win32.CryptImportKey(hProv, kb, (uint)kb.Length, System.IntPtr.Zero, CRYPT_IPSEC_HMAC_KEY, ref hKey);
+            Win32.CryptImportKey(hProv, keyBlob, (uint)keyBlob.Length, System.IntPtr.Zero, CRYPT_IPSEC_HMAC_KEY, ref hKey);
             IntPtr hHash = IntPtr.Zero;
 
             Win32.CryptCreateHash(hProv, CALG_HMAC, hKey, 0, ref hHash);

@@ -32,14 +32,14 @@ namespace com.calranix.api
             if (dataBytes[1] == FrameHolder.NACK) {
 				return MessageType.Nack;
 			}   
-            if (dataBytes[1] == 0x04) {
+            if (dataBytes[1] == Constants.END_OF_SESSION) {
                 return MessageType.SessionEnd;
             }
             if (dataBytes[dataBytes.Length-4] != FrameHolder.DLE)
             {
                 throw new ArgumentOutOfRangeException("Fourth last character not DLE");
             }
-            if (dataBytes[dataBytes.Length-3] == 0x17)
+            if (dataBytes[dataBytes.Length-3] == (byte) Frame.ControlCharacters.ETB)
             {
                 return MessageType.PartialFrame;
             }
@@ -51,15 +51,15 @@ namespace com.calranix.api
         /// </summary>
         private byte[] CleanData(byte[] escapedData, int start, int end){
             MemoryStream builder = new MemoryStream();
-            bool scape = false;
+            bool escape = false;
             for (int i = start; i < end; i++){
                 if (escapedData[i] == FrameHolder.DLE){
-                    if (scape)
+                    if (escape)
                     {
-                        scape = false;
+                        escape = false;
                         continue;
                     }
-                    scape = true;
+                    escape = true;
                 } 
                 builder.WriteByte(escapedData[i]);
             }
@@ -69,7 +69,7 @@ namespace com.calranix.api
 
 		/// <summary>
 		/// The body between the 2-byte header and 4-byte trailer is unescaped. It splits into code
-		/// (4), sub-code (4, only when the code's fourth byte is '1'), error code (6) and
+		/// (4), status (4, only when the code's fourth byte is '1'), length (6) and
 		/// information.
 		/// </summary>
 		public bool ValidateChecksum(byte[] frameBytes, bool shouldReadCode)
@@ -82,20 +82,20 @@ namespace com.calranix.api
             byte[] data = this.CleanData(frameBytes, 2, frameBytes.Length - 4);
 
             byte[] code = new byte[4];
-            byte[] subCode = new byte[4];
-            byte[] errorCode = new byte[6];
-            byte[] lengthBytes = new byte[2];
+            byte[] statusBytes = new byte[4];
+            byte[] lengthBytes = new byte[6];
             byte[] crcBytes = new byte[2];
+            byte[] endingBytes = new byte[2];
             int ix = 0;
             if (shouldReadCode)
             {
                 Array.Copy(data, ix, code, 0, 4);
                 ix += 4;
                 if (code[3] == '1') {
-                    Array.Copy(data, ix, subCode, 0, 4);
+                    Array.Copy(data, ix, statusBytes, 0, 4);
                     ix += 4;
                 }
-                Array.Copy(data, ix, errorCode, 0, 6);
+                Array.Copy(data, ix, lengthBytes, 0, 6);
                 ix += 6;
                 
             }
@@ -104,22 +104,22 @@ namespace com.calranix.api
             Array.Copy(data, ix, information, 0, information.Length);
 
 
-            // Bytes at -4 and -3 become crcBytes; the last two become lengthBytes, which GetCrc
+            // Bytes at -4 and -3 become endingBytes; the last two become crcBytes, which GetCrc
             // compares with.
-            Array.Copy(frameBytes, frameBytes.Length - 4, crcBytes, 0, 2);
-            Array.Copy(frameBytes, frameBytes.Length - 2, lengthBytes, 0, 2);
+            Array.Copy(frameBytes, frameBytes.Length - 4, endingBytes, 0, 2);
+            Array.Copy(frameBytes, frameBytes.Length - 2, crcBytes, 0, 2);
             
             
             
 
             // Stored before the checksum compare, so GetFrame returns it whether or not the check
             // passes.
-            currentFrame = new Frame(code, subCode, errorCode, information, lengthBytes, crcBytes);
+            currentFrame = new Frame(code, statusBytes, lengthBytes, information, crcBytes, endingBytes);
 
             byte[] checksumBytes = stream.ToArray();
-            int checksumCalculated = Crypto.GetCrc(lengthBytes);
-            int checksumFrame = Crypto.Crc(checksumBytes, 0, checksumBytes.Length);
-            if (checksumCalculated == checksumFrame)
+            int sentCrc = Crypto.GetCrc(crcBytes);
+            int generatedCrc = Crypto.Crc(checksumBytes, 0, checksumBytes.Length);
+            if (sentCrc == generatedCrc)
             {
                 return true;
             }
