@@ -19,8 +19,8 @@ namespace com.calranix.api
 
             while(blockingCollection.Count > 0)
             {
-                T variable;
-                blockingCollection.TryTake(out variable);
+                T item;
+                blockingCollection.TryTake(out item);
             }
         }
     }

@@ -161,7 +161,7 @@ namespace com.calranix.api
 
                 case Code.SendResponse:
                 case Code.DisconnectResponse:
-                    if (map.TryGetValue(Util.DEFAULT_DATA_KEY, out Object statusResponse01)) statusResponse = (Int32)statusResponse01;
+                    if (map.TryGetValue(Util.DEFAULT_DATA_KEY, out Object statusFinalResponse)) statusResponse = (Int32)statusFinalResponse;
                     Frame frameFinalResponse = new Frame(code, Empty, (EftStatus)statusResponse, FrameTypeEnding.SingleFrame);
                     ret = GetPostman().AddToWriteQueue(frameFinalResponse.Prepare(MaxFrameSize));
                     break;
@@ -451,8 +451,8 @@ namespace com.calranix.api
                     break;
 
                 case Code.ConnectRequest:
-                    Device device01 = EftCommandParser.ParseHostConnect(frame);
-                    Logger.Log(LogLevel.Debug, "Connecting to: " + device01.Id + ":" + device01.Port);
+                    Device hostDevice = EftCommandParser.ParseHostConnect(frame);
+                    Logger.Log(LogLevel.Debug, "Connecting to: " + hostDevice.Id + ":" + hostDevice.Port);
 
                     EftStatus state = EftStatus.EFT_CONNECT_ERROR;
 
@@ -462,11 +462,11 @@ namespace com.calranix.api
                     {
                         internetConnection.Dispose();
                     }
-                    internetConnection = internetConnectionCreator.GetInternetConnection(device01);
+                    internetConnection = internetConnectionCreator.GetInternetConnection(hostDevice);
 
                     if (internetConnection != null)
                     {
-                        internetConnection.Device = device01;
+                        internetConnection.Device = hostDevice;
                         state = internetConnection.Open() ? EftStatus.EFT_SUCCESS : EftStatus.EFT_CONNECT_ERROR;
                     }
 
@@ -539,10 +539,10 @@ namespace com.calranix.api
                 case Code.PostRequest:
                     Logger.Log(LogLevel.Debug, "Processing PostRequest");
 
-                    PostData data_ = EftCommandParser.ParseHostPost(frame);
+                    PostData postData = EftCommandParser.ParseHostPost(frame);
 
                     //clean headers
-                    string headers_str = System.Text.Encoding.Default.GetString(data_.Data).Split(
+                    string headers_str = System.Text.Encoding.Default.GetString(postData.Data).Split(
                         new[] { "\r\n\r\n" }, StringSplitOptions.None)[0];
 
                     string[] splits = headers_str.Split(new[] { "\r\n" }, StringSplitOptions.None);
@@ -552,7 +552,7 @@ namespace com.calranix.api
                     // Rejects a payload that has no blank line after the headers, or whose request
                     // line has no target. The reader gets a ReceiveResponse with
                     // EFT_PROCESSING_ERROR and no data.
-                    if (headers_len + 4 > data_.Data.Length || url_splits.Length < 2)
+                    if (headers_len + 4 > postData.Data.Length || url_splits.Length < 2)
                     {
                         Logger.Log(LogLevel.Debug, "Malformed post request received from the card reader");
 
@@ -566,17 +566,17 @@ namespace com.calranix.api
                     // The body starts after the header block and its four-byte blank-line
                     // separator. For example, a 25-character header block puts the body at index
                     // 29, so a 40-byte payload leaves an 11-byte body.
-                    byte[] message_data = new byte[data_.Data.Length - (headers_len + 4)];
-                    Array.Copy(data_.Data, headers_len + 4, message_data, 0, data_.Data.Length - (headers_len + 4));
+                    byte[] message_data = new byte[postData.Data.Length - (headers_len + 4)];
+                    Array.Copy(postData.Data, headers_len + 4, message_data, 0, postData.Data.Length - (headers_len + 4));
 
                     // The second token of the request line is the target, e.g. "/pay" from "POST
                     // /pay HTTP/1.1".
                     string url = url_splits[1];
 
-                    var query_url = "https://" + data_.MainHost;
+                    var query_url = "https://" + postData.MainHost;
 
-                    if(data_.MainPort != 443){
-                        query_url += ":" + data_.MainPort;
+                    if(postData.MainPort != 443){
+                        query_url += ":" + postData.MainPort;
                     }
                     query_url += url;
 
@@ -604,15 +604,15 @@ namespace com.calranix.api
 
                         //SSL tlsv fix for windows xp 
                         System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls11;
-                        var bbuff2 = await response.Content.ReadAsByteArrayAsync();
-                        var alloc_buff = new byte[byte_buffer.Length + bbuff2.Length + 0];
+                        var responseBody = await response.Content.ReadAsByteArrayAsync();
+                        var alloc_buff = new byte[byte_buffer.Length + responseBody.Length];
 
                         Array.Copy(byte_buffer, alloc_buff, byte_buffer.Length);
 
                         // With an empty body, the status line is still forwarded, but the status
                         // becomes EFT_RECEIVING_ERROR.
-                        if(bbuff2.Length != 0){
-                            Array.Copy(bbuff2, 0, alloc_buff, byte_buffer.Length, bbuff2.Length);
+                        if(responseBody.Length != 0){
+                            Array.Copy(responseBody, 0, alloc_buff, byte_buffer.Length, responseBody.Length);
                         }
                         else{
                             eft_status = EftStatus.EFT_RECEIVING_ERROR;
@@ -695,16 +695,16 @@ namespace com.calranix.api
                     {
                         Logger.Log(LogLevel.Debug, "This exception is handled. Card reader has not been configured with a shared secret");
                     }
-                    byte[] buffer1 = Empty;
-                    byte[] buffer2 = Empty;
+                    byte[] mx = Empty;
+                    byte[] zx = Empty;
 
-                    if (responseMap.TryGetValue(ParsingRules.Name(ParsingRule.Mx_INFO_DATA), out Object data1)) buffer1 = (byte[])data1;
-                    if (responseMap.TryGetValue(ParsingRules.Name(ParsingRule.Zx_INFO_DATA), out Object data2)) buffer2 = (byte[])data2;
+                    if (responseMap.TryGetValue(ParsingRules.Name(ParsingRule.Mx_INFO_DATA), out Object mxValue)) mx = (byte[])mxValue;
+                    if (responseMap.TryGetValue(ParsingRules.Name(ParsingRule.Zx_INFO_DATA), out Object zxValue)) zx = (byte[])zxValue;
 
                     // The HMAC is checked against the 32 random bytes we sent in
                     // SharedSecretChallengeRequest and the device's hex shared secret. If parsing
                     // failed above, both buffers stay empty.
-                    if (!com.calranix.util.Crypto.VerifyHmac(ourRandomNumber, buffer1, buffer2, Util.HexToBytes(connection.Device.SharedSecret)))
+                    if (!com.calranix.util.Crypto.VerifyHmac(ourRandomNumber, mx, zx, Util.HexToBytes(connection.Device.SharedSecret)))
                     {
                         Logger.Log(LogLevel.Info, "Card reader failed to authenticate it self properly. We will now ignore the card reader");
                         // In this case don't make the developer unable to create new transactions by emitting EndOfTransaction on a thread that has unpredictable timing

@@ -179,8 +179,8 @@ namespace com.calranix.api {
         /// </summary>
         public static byte[] ParseSharedSecretChallengeRequest(Frame frame) {
             var data = new MemoryStream(frame.GetData());
-            int checksum_length = Util.BinaryToInt(Util.ReadBytes(data, 2));
-            return Util.ReadBytes(data, checksum_length);
+            int randomNumberLength = Util.BinaryToInt(Util.ReadBytes(data, 2));
+            return Util.ReadBytes(data, randomNumberLength);
         }
 
         /// <summary>
@@ -309,8 +309,8 @@ namespace com.calranix.api {
             parameters.Remove(ParsingRules.Name(ParsingRule.XML_DATA_LENGTH));
 
             // This must run after all the Remove calls above.
-            var phaseTwo = Parser.MapToXml("FinancialTransactionRequest", parameters);
-            rules.Add(new BuildingRule(ParsingRule.XML_DATA, phaseTwo, false));
+            var xmlData = Parser.MapToXml("FinancialTransactionRequest", parameters);
+            rules.Add(new BuildingRule(ParsingRule.XML_DATA, xmlData, false));
 
             return MagicBuilder(rules);
         }
@@ -319,8 +319,8 @@ namespace com.calranix.api {
         {
             // Set order of TLV elements here.
             var rules = new List<BuildingRule>() { new BuildingRule(ParsingRule.XML_DATA_LENGTH, null, true)};
-            var phaseTwo = Parser.MapToXml("CardTokenizationRequest", parameters);
-            rules.Add(new BuildingRule(ParsingRule.XML_DATA, phaseTwo, false));
+            var xmlData = Parser.MapToXml("CardTokenizationRequest", parameters);
+            rules.Add(new BuildingRule(ParsingRule.XML_DATA, xmlData, false));
 
             return MagicBuilder(rules); 
         }
@@ -339,17 +339,17 @@ namespace com.calranix.api {
 
             var secret = Util.HexToBytes(ss);
             try {
-                var resultMappification = Crypto.Hmac(secret, randomNumber);
-                var mlength = resultMappification.Mx.Length;
-                var zlength = resultMappification.Zx.Length;
+                var secretHolder = Crypto.Hmac(secret, randomNumber);
+                var mlength = secretHolder.Mx.Length;
+                var zlength = secretHolder.Zx.Length;
 
                 var mxl = Util.IntToBinary(mlength, 2);
                 output.Write(mxl, 0, mxl.Length);
-                output.Write(resultMappification.Mx, 0, resultMappification.Mx.Length);
+                output.Write(secretHolder.Mx, 0, secretHolder.Mx.Length);
 
                 var zxl = Util.IntToBinary(zlength, 2);
                 output.Write(zxl, 0, zxl.Length);
-                output.Write(resultMappification.Zx, 0, resultMappification.Zx.Length);
+                output.Write(secretHolder.Zx, 0, secretHolder.Zx.Length);
             } catch (Exception e) {
                 Logger.Log(LogLevel.Debug, "Unable to create secretChallenge " + e.Message + " " + e.StackTrace);
             }
@@ -366,8 +366,8 @@ namespace com.calranix.api {
             var rules = new List<BuildingRule>();
 
             rules.Add(new BuildingRule(ParsingRule.XML_DATA_LENGTH, null, true));
-            string phaseTwo = Parser.MapToXml("SharedSecretRequest", new Dictionary<string, object>());
-            rules.Add(new BuildingRule(ParsingRule.XML_DATA, phaseTwo, false));
+            string xmlData = Parser.MapToXml("SharedSecretRequest", new Dictionary<string, object>());
+            rules.Add(new BuildingRule(ParsingRule.XML_DATA, xmlData, false));
 
             MemoryStream ostream = new MemoryStream();
             var length = Util.IntToBinary(ourRandomNumber.Length, ParsingRules.Length(ParsingRule.RANDOM_NUMBER_LENGTH));

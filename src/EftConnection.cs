@@ -9,7 +9,7 @@ namespace com.calranix.api {
         private readonly EftPostman postman;
 
 		private Thread readingThread;
-		private EventWaitHandle OneEqualsOne;
+		private EventWaitHandle readerStopped;
 		private volatile bool keepReaderThreadRunning;
         private volatile bool isRunning;
 		public EftBusinessLogic Logic { get; private set; }
@@ -80,8 +80,8 @@ namespace com.calranix.api {
             this.pendingSignatureResponse = pendingSignatureResponse;
         }
 
-        public void ProcessInput(byte[] c, int read) {
-            Processor.ProcessRawData(c, read);
+        public void ProcessInput(byte[] buffer, int read) {
+            Processor.ProcessRawData(buffer, read);
         }
 
         public void ResetEft() {
@@ -130,7 +130,7 @@ namespace com.calranix.api {
             if (!isRunning) {
                 // Made before the thread starts, so a StopThread that follows at once has a handle
                 // to wait on and a flag the loop sees.
-                OneEqualsOne = new EventWaitHandle(false, EventResetMode.ManualReset);
+                readerStopped = new EventWaitHandle(false, EventResetMode.ManualReset);
                 keepReaderThreadRunning = true;
                 readingThread.Start();
                 Logger.Log(LogLevel.Full, "Reading thread started");
@@ -146,7 +146,7 @@ namespace com.calranix.api {
             if (readingThread != null &&  isRunning) {
                 Logger.Log(LogLevel.Full, "Attempting to stop reading thread");
                 keepReaderThreadRunning = false;
-                OneEqualsOne.WaitOne(); // Wait for thread to be stopped
+                readerStopped.WaitOne(); // Wait for thread to be stopped
             } else {
                 Logger.Log(LogLevel.Full, "Reading thread was not running");
             }
@@ -181,7 +181,7 @@ namespace com.calranix.api {
             // isRunning is cleared before the handle is set, so a caller released from StopThread
             // sees the thread as stopped.
             isRunning = false;
-            OneEqualsOne.Set();
+            readerStopped.Set();
             Logger.Log(LogLevel.Full, "Reader thread stopped");
         }
 

@@ -71,7 +71,7 @@ namespace com.calranix.api
         /// Created by the read thread when it starts, replacing the one before, and set when it
         /// leaves its loop. StopThread waits on it.
         /// </summary>
-        private EventWaitHandle GIGGETY;
+        private EventWaitHandle readThreadStopped;
 
         internal class ExtendedFrame
         {
@@ -288,7 +288,7 @@ namespace com.calranix.api
                 // Wakes the write thread if it is blocked in Take. The read thread sees its
                 // cleared flag on its next pass and then sets the handle waited on below.
                 writingQueue.Add(null);
-                GIGGETY.WaitOne();
+                readThreadStopped.WaitOne();
             }
             else
             {
@@ -326,8 +326,8 @@ namespace com.calranix.api
         public void RunEftPostmanThread() 
         {
             Logger.Log(LogLevel.Debug, "Postman read thread running");
-            GIGGETY?.Dispose();
-            GIGGETY = new EventWaitHandle(false, EventResetMode.ManualReset);
+            readThreadStopped?.Dispose();
+            readThreadStopped = new EventWaitHandle(false, EventResetMode.ManualReset);
             keepReadThreadRunning = true;
             ExtendedFrame extendedFrame =  null;
             lastReadPackage = Util.Empty;
@@ -393,7 +393,7 @@ namespace com.calranix.api
                                         var task = eftConnection.Logic.DecodeFrame(extendedFrame.Frame);
                                         // Blocks until decoding ends. A failure arrives as an
                                         // AggregateException.
-                                        var result = task.Result;
+                                        _ = task.Result;
                                     }
                                     else
                                     {
@@ -478,7 +478,7 @@ namespace com.calranix.api
                 }
             }
 
-            GIGGETY.Set();
+            readThreadStopped.Set();
             isRunning = false;
             Logger.Log(LogLevel.Debug, "Postman read thread stopped");
         }
