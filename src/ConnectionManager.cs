@@ -57,8 +57,8 @@ namespace com.calranix.api {
 			}
 		}
 
-		public void SetSharedSecret(Device device, string ss) {
-			device.SharedSecret = ss;
+		public void SetSharedSecret(Device device, string sharedSecret) {
+			device.SharedSecret = sharedSecret;
 		}
 
 		/// <summary>
@@ -189,15 +189,15 @@ namespace com.calranix.api {
 		}
 
 		public bool IsConnectedTo(Device device) {
-			Device deviceTest = GetDefaultDevice();
-			return (deviceTest != null) && (deviceTest.Id == device.Id) && 
+			Device defaultDevice = GetDefaultDevice();
+			return (defaultDevice != null) && (defaultDevice.Id == device.Id) && 
 					(ActiveConnection != null) && 
 					(ActiveConnection.ConnectionStatus == ConnectionStatus.Connected);
 		}
 
 		public bool IsConnectingTo(Device device) {
-			Device deviceTest = GetDefaultDevice();
-			return (deviceTest != null) && (deviceTest.Id == device.Id) && 
+			Device defaultDevice = GetDefaultDevice();
+			return (defaultDevice != null) && (defaultDevice.Id == device.Id) && 
 					(HapiManager.Settings.AutomaticReconnection) && 
 					(ActiveConnection.IsConnecting || ActiveConnection.ConnectionStatus == ConnectionStatus.Initializing);
 		}

@@ -86,51 +86,51 @@ namespace com.calranix.api
         /// </summary>
         private static void PostSingleEvent(object obj)
         {
-            EventHolder c = (EventHolder) obj;
-            switch (c.ToPost)
+            EventHolder holder = (EventHolder) obj;
+            switch (holder.ToPost)
             {
                 case WhatToPost.RSignatureRequired:
-                    ((Events.Required) c.Sender).SignatureRequired((SignatureRequest) c.Arg1, (Device) c.Arg2);
+                    ((Events.Required) holder.Sender).SignatureRequired((SignatureRequest) holder.Arg1, (Device) holder.Arg2);
                     break;
 
                 case WhatToPost.REndOfTransaction:
-                    ((Events.Required) c.Sender).EndOfTransaction((TransactionResult) c.Arg1, (Device) c.Arg2);
+                    ((Events.Required) holder.Sender).EndOfTransaction((TransactionResult) holder.Arg1, (Device) holder.Arg2);
                     break;
 
                 // Every listener receives the same list instance, possibly at the same time.
                 case WhatToPost.RDeviceDiscovery:
-                    ((Events.Required) c.Sender).DeviceDiscoveryFinished((List<Device>) c.Arg1);
+                    ((Events.Required) holder.Sender).DeviceDiscoveryFinished((List<Device>) holder.Arg1);
                     break;
 
                 case WhatToPost.SConnectionStatusChanged:
-                    ((Events.Status) c.Sender).ConnectionStatusChanged((ConnectionStatus) c.Arg1, (Device) c.Arg2);
+                    ((Events.Status) holder.Sender).ConnectionStatusChanged((ConnectionStatus) holder.Arg1, (Device) holder.Arg2);
                     break;
 
                 case WhatToPost.SCurrentTransactionStatus:
-                    ((Events.Status) c.Sender).CurrentTransactionStatus((StatusInfo) c.Arg1, (Device) c.Arg2);
+                    ((Events.Status) holder.Sender).CurrentTransactionStatus((StatusInfo) holder.Arg1, (Device) holder.Arg2);
                     break;
 
                 case WhatToPost.LDeviceLogsReady:
-                    ((Events.Log) c.Sender).DeviceLogsReady((string) c.Arg1, (Device) c.Arg2);
+                    ((Events.Log) holder.Sender).DeviceLogsReady((string) holder.Arg1, (Device) holder.Arg2);
                     break;
 
                 case WhatToPost.LOnMessageLogged:
-                    ((Events.Log) c.Sender).OnMessageLogged((LogLevel) c.Arg1, (string) c.Arg2);
+                    ((Events.Log) holder.Sender).OnMessageLogged((LogLevel) holder.Arg1, (string) holder.Arg2);
                     break;
 
                 // Arg1 is always null for this event; the device travels in Arg2.
                 case WhatToPost.PPendingResult:
-                    ((Events.PendingResults) c.Sender).PendingTransactionResult((Device) c.Arg2);
+                    ((Events.PendingResults) holder.Sender).PendingTransactionResult((Device) holder.Arg2);
                     break;
 
                 case WhatToPost.PResultReady:
-                    ((Events.PendingResults) c.Sender).TransactionResultReady((TransactionResult) c.Arg1,
-                        (Device) c.Arg2);
+                    ((Events.PendingResults) holder.Sender).TransactionResultReady((TransactionResult) holder.Arg1,
+                        (Device) holder.Arg2);
                     break;
 
                 case WhatToPost.PReportReady:
-                    ((Events.ReportResult) c.Sender).ReportResult((TypeOfResult) c.Arg1, (string) c.Arg2,
-                        (DeviceStatus) c.Arg3, (Device) c.Arg4);
+                    ((Events.ReportResult) holder.Sender).ReportResult((TypeOfResult) holder.Arg1, (string) holder.Arg2,
+                        (DeviceStatus) holder.Arg3, (Device) holder.Arg4);
                     break;
 
                 default:

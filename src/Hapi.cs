@@ -289,7 +289,7 @@ namespace com.calranix.api {
             bool ret = connectionManager.SendToDevice(device, Code.CommandRequest, Util.SimpleDataMap(Parser.MapToXml("set" + param, map)));
             // The local device name is changed only when the send succeeded, and only for
             // BluetoothName. It reflects what was sent, not anything the device confirmed.
-            if (ret == true && param == DeviceParameter.BluetoothName) {
+            if (ret && param == DeviceParameter.BluetoothName) {
                 device.Name = value;
             }
             return ret;
@@ -316,9 +316,7 @@ namespace com.calranix.api {
             Dictionary<string, object> map = new Dictionary<string, object> { };
             // Unlike SetParameter, the element name here is "get" plus the property tag rather
             // than the enum member name.
-            bool success = connectionManager.SendToDevice(device, Code.CommandRequest, Util.SimpleDataMap(Parser.MapToXml("get" + DeviceProperties.Tag(param), map)));
-            
-            return success;
+            return connectionManager.SendToDevice(device, Code.CommandRequest, Util.SimpleDataMap(Parser.MapToXml("get" + DeviceProperties.Tag(param), map)));
         }
 
         /// <summary> 	Set the current level of logging.
@@ -608,8 +606,7 @@ namespace com.calranix.api {
         /// <param name="currency">Currency.</param>
         public bool SaleAndTokenizeCard(System.Numerics.BigInteger amount, Currency currency) {
             // An empty map is passed so the overload below can add the tokenize flag.
-            Dictionary<string, object> map = new Dictionary<string, object>();
-            return SaleAndTokenizeCard(amount, currency, map);
+            return SaleAndTokenizeCard(amount, currency, new Dictionary<string, object>());
         }
 
         /// <summary>  Make a payment with the card payment method, tokenizes (securely
@@ -849,7 +846,7 @@ namespace com.calranix.api {
                 Logger.Log(LogLevel.Debug, "Unable to start transaction. Please set a valid currency, amount or transactionId.");
                 return false;
             }
-            Dictionary<string, object> refundMap = new Dictionary<string, object> {
+            Dictionary<string, object> saleReversalMap = new Dictionary<string, object> {
                 {ParsingRules.Name(ParsingRule.TRANS_AMOUNT), amount.ToString()},
                 {ParsingRules.Name(ParsingRule.CURRENCY_CODE), Currencies.GetSendableCurrencyCode(currency)},
                 {ParsingRules.Name(ParsingRule.ORIG_TRANS_ID), originalTransactionId}
@@ -857,10 +854,10 @@ namespace com.calranix.api {
             // A duplicate of any of the three fixed keys makes Add throw ArgumentException.
             if (map != null) {
                 foreach (KeyValuePair<string, object> item in map) {
-                    refundMap.Add(item.Key, item.Value);
+                    saleReversalMap.Add(item.Key, item.Value);
                 }
             }
-            return connectionManager.SendToDevice(device, Code.SaleReversalRequest, refundMap);
+            return connectionManager.SendToDevice(device, Code.SaleReversalRequest, saleReversalMap);
         }
 
         /// <summary> Makes a tip_adjust request. Must be implemented as a second 
@@ -882,16 +879,13 @@ namespace com.calranix.api {
             // completes the task with FAILED rather than throwing. A tip of zero passes.
             if (string.IsNullOrEmpty(originalTransactionId)) {
                 Logger.Log(LogLevel.Info, "Invalid originalTransactionId");
-                FinancialStatus toSet = FinancialStatus.FAILED;
-                tcs.TrySetResult(toSet);
+                tcs.TrySetResult(FinancialStatus.FAILED);
             } else if (tipAmount < 0) {
                 Logger.Log(LogLevel.Info, "Negative tips not accepted");
-                FinancialStatus toSet = FinancialStatus.FAILED;
-                tcs.TrySetResult(toSet);
+                tcs.TrySetResult(FinancialStatus.FAILED);
             } else if (string.IsNullOrEmpty(connectionManager.GlobalSharedSecret)) {
                 Logger.Log(LogLevel.Info, "Shared secret not set, use SetGlobalSharedSecret");
-                FinancialStatus toSet = FinancialStatus.FAILED;
-                tcs.TrySetResult(toSet);
+                tcs.TrySetResult(FinancialStatus.FAILED);
             } else {
                 // Any exception from this call propagates out of TipAdjustment itself instead of
                 // faulting the task.
