@@ -155,7 +155,7 @@ namespace com.calranix.api {
 		}
 
 		[MethodImpl(MethodImplOptions.Synchronized)]
-		private void RunTimer(object sender) {
+		private void RunTimer(object state) {
 			this.inCommunication = false;
 		}
 

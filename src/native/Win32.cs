@@ -176,7 +176,6 @@ namespace com.calranix.api.native
       _fAbortOnError = BitVector32.CreateMask(BitVector32.CreateMask(BitVector32.CreateMask(_fNull)));
       // Skips the one-bit slot at bit 14 and starts right after it at bit 15.
       _fDummy = BitVector32.CreateSection(0x11, BitVector32.CreateSection(0x1, _fRtsControl));
-      return;
     }
 
   }
@@ -253,7 +252,6 @@ namespace com.calranix.api.native
       _fTxim = BitVector32.CreateMask(_fEof);
       // Seven one-bit sections step past bits 0-6, so fReserved starts at bit 7.
       _fReserved = BitVector32.CreateSection(0x19, BitVector32.CreateSection(0x1, BitVector32.CreateSection(0x1, BitVector32.CreateSection(0x1, BitVector32.CreateSection(0x1, BitVector32.CreateSection(0x1, BitVector32.CreateSection(0x1, BitVector32.CreateSection(0x1))))))));
-      return;
     }
   }
 
