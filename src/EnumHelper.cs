@@ -35,8 +35,8 @@ namespace com.calranix.api
 
             try
             {
-                string tmp = enumType.GetField(name, BindingFlags.Public | BindingFlags.Static | (ignoreCase ? BindingFlags.IgnoreCase : BindingFlags.Default)).Name;
-                result = Enum.Parse(enumType, tmp, ignoreCase);
+                string memberName = enumType.GetField(name, BindingFlags.Public | BindingFlags.Static | (ignoreCase ? BindingFlags.IgnoreCase : BindingFlags.Default)).Name;
+                result = Enum.Parse(enumType, memberName, ignoreCase);
             } catch (Exception e) {
                 Logger.Log(LogLevel.Debug, "Unable to parse Enum. Reason: " + e.Message);
                 result = Enum.ToObject(enumType, 0);

@@ -46,9 +46,9 @@ namespace com.calranix.api
         public static ArrayList Values()
         {
             var values = new ArrayList();
-            foreach (Enum foo in EnumHelper.GetValues(Code.CommandRequest))
+            foreach (Enum member in EnumHelper.GetValues(Code.CommandRequest))
             {
-                values.Add((Code) foo);
+                values.Add((Code) member);
             }
             return values;
         }

@@ -14,8 +14,8 @@ namespace com.calranix.api
         {
             string s = "";
             info.TryGetValue(XmlTags.Tag(XmlTag.StatusCode), out s);
-            object obj;
-            this.Status = EnumHelper.TryParseValue(typeof(Status), EnumHelper.ValueType.Int, s, true, out obj) ? (Status)obj : Status.Undefined;
+            object status;
+            this.Status = EnumHelper.TryParseValue(typeof(Status), EnumHelper.ValueType.Int, s, true, out status) ? (Status)status : Status.Undefined;
             Message = info.TryGetValue(XmlTags.Tag(XmlTag.StatusMessage), out s) ? s : "";
             CancelAllowed = info.TryGetValue(XmlTags.Tag(XmlTag.CancelAllowed), out s) && Boolean.Parse(s);
             this.DeviceStatus = new DeviceStatus(info);

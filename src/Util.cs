@@ -220,16 +220,16 @@ namespace com.calranix.api
                 return Empty;
             byte[] cleanData = new byte[hex.Length / 2];
 
-            int index1 = 0;
-            int count = 0;
-            for (; index1 < cleanData.Length; index1++)
+            int byteIndex = 0;
+            int charIndex = 0;
+            for (; byteIndex < cleanData.Length; byteIndex++)
             {
-                char character = Convert.ToChar(hex.Substring(count++, 1));
+                char character = Convert.ToChar(hex.Substring(charIndex++, 1));
                 
                 int value = HexToNibble(character) << 4;
-                character = Convert.ToChar(hex.Substring(count++, 1));
+                character = Convert.ToChar(hex.Substring(charIndex++, 1));
                 value |= HexToNibble(character);
-                cleanData[index1] = (byte)(value);
+                cleanData[byteIndex] = (byte)(value);
             }
 
             return cleanData;

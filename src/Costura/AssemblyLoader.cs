@@ -76,8 +76,8 @@ namespace Costura
             // streams are disposed here, and the caller disposes the returned MemoryStream.
             if (fullname.EndsWith(".compressed"))
             {
-                using (var arrStream = thisAssembly.GetManifestResourceStream(fullname))
-                using (var deflateStream = new DeflateStream(arrStream, CompressionMode.Decompress))
+                using (var resourceStream = thisAssembly.GetManifestResourceStream(fullname))
+                using (var deflateStream = new DeflateStream(resourceStream, CompressionMode.Decompress))
                 {
                     var memStream = new MemoryStream();
                     CopyTo(deflateStream, memStream);
@@ -116,12 +116,12 @@ namespace Costura
         static Assembly ReadFromEmbeddedResources(Dictionary<string, string> assemblyNames, Dictionary<string, string> symbolNames, AssemblyName requestedAssemblyName)
         {
             var name = requestedAssemblyName.Name.ToLowerInvariant();
-            var cultName = requestedAssemblyName.CultureInfo;
-            if (cultName != null && !String.IsNullOrEmpty(cultName.Name))
+            var culture = requestedAssemblyName.CultureInfo;
+            if (culture != null && !String.IsNullOrEmpty(culture.Name))
             {
                 // Satellite assemblies are keyed with the culture first, for example
                 // "de.inthehand.net.personal".
-                name = string.Format("{0}.{1}", cultName.Name, name);
+                name = string.Format("{0}.{1}", culture.Name, name);
             }
 
             byte[] assemblyData;
