@@ -1,4 +1,4 @@
-// Tests of job 16, tip adjustment: Hapi.TipAdjustment posts a signed XML body over HTTPS to the
+// Tests of tip adjustment: Hapi.TipAdjustment posts a signed XML body over HTTPS to the
 // payment gateway. The gateway is the stand-in in stubs/Gateway (a loopback HTTPS server that also
 // acts as the process's HTTP proxy); the process reaches it through its own settings only
 // (WebRequest.DefaultWebProxy and ServicePointManager.ServerCertificateValidationCallback), which
