@@ -68,8 +68,8 @@ namespace com.calranix.api
         static BlockingCollection<ExtendedFrame> writingQueue = new BlockingCollection<ExtendedFrame>(new ConcurrentQueue<ExtendedFrame>());
         private readonly EftConnection eftConnection;
         /// <summary>
-        /// Created by the read thread when it starts, replacing the one before, and set when it
-        /// leaves its loop. StopThread waits on it.
+        /// Created by StartThread, replacing the one before, and set when the read thread leaves
+        /// its loop. StopThread waits on it.
         /// </summary>
         private EventWaitHandle readThreadStopped;
 
@@ -316,6 +316,11 @@ namespace com.calranix.api
 
             if (!isRunning)
             {
+                // Made before the threads start, so a StopThread that follows at once has a handle
+                // to wait on and a flag the read loop sees.
+                readThreadStopped?.Dispose();
+                readThreadStopped = new EventWaitHandle(false, EventResetMode.ManualReset);
+                keepReadThreadRunning = true;
                 writingThread.Start();
                 readingThread.Start();
                 Logger.Log(LogLevel.Full, "Postman thread started");
@@ -326,9 +331,6 @@ namespace com.calranix.api
         public void RunEftPostmanThread() 
         {
             Logger.Log(LogLevel.Debug, "Postman read thread running");
-            readThreadStopped?.Dispose();
-            readThreadStopped = new EventWaitHandle(false, EventResetMode.ManualReset);
-            keepReadThreadRunning = true;
             ExtendedFrame extendedFrame =  null;
             lastReadPackage = Util.Empty;
             
